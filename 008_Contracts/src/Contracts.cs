@@ -71,10 +71,3 @@ namespace Contracts.Responses
         public T Data { get; set; }
     }
 }
-
-namespace Contracts.DocManagement
-{
-    public interface IDocManager : IDisposable
-    {
-    }
-}
