@@ -635,7 +635,7 @@ namespace InstallerBuilder
             Process process = new Process()
             {
                 StartInfo = {
-                    FileName = "\"" + AppDomain.CurrentDomain.BaseDirectory + "\\signtool.exe\"",
+                    FileName = AppDomain.CurrentDomain.BaseDirectory + "\\signtool.exe",
                     Arguments = args,
                     CreateNoWindow = true,
                                 WindowStyle = ProcessWindowStyle.Hidden
@@ -660,7 +660,7 @@ namespace InstallerBuilder
             Process process = new Process()
             {
                 StartInfo = {
-                    FileName = "\"" + AppDomain.CurrentDomain.BaseDirectory + "\\7z.exe\"",
+                    FileName = AppDomain.CurrentDomain.BaseDirectory + "\\7z.exe",
                     Arguments = args,
                     CreateNoWindow = true,
                                 WindowStyle = ProcessWindowStyle.Hidden
@@ -676,7 +676,7 @@ namespace InstallerBuilder
 
             Log("Setting icon");
             Process process = new Process();
-            process.StartInfo.FileName = "\"" + AppDomain.CurrentDomain.BaseDirectory + "\\iconreplacer.exe\"";
+            process.StartInfo.FileName = AppDomain.CurrentDomain.BaseDirectory + "\\iconreplacer.exe";
             process.StartInfo.Arguments = id.ToString() + " \"" + file + "\" \"" + icon + "\"";
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden ;
@@ -694,7 +694,7 @@ namespace InstallerBuilder
             {
                 Log("Setting " + key + " -> " + v_info[key]);
                 Process process = new Process();
-                process.StartInfo.FileName = "\"" + AppDomain.CurrentDomain.BaseDirectory + "\\verinfolib.exe\"";
+                process.StartInfo.FileName = AppDomain.CurrentDomain.BaseDirectory + "\\verinfolib.exe";
                 process.StartInfo.Arguments = "-u \"" + file + "\" " + key + " \"" + v_info[key] + "\"";
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -745,7 +745,7 @@ namespace InstallerBuilder
                         // source "C:\app\*.dll" and the match "C:\app\sub\a.dll", dest_sub is
                         // "sub\a.dll" and the file goes into the zip under "<component>\sub".
                         string dest_sub = file.Substring(source_dir.Length);
-                        if (dest_sub.StartsWith("\\"))
+                        if (dest_sub.StartsWith("\\") || dest_sub.StartsWith("/"))
                             dest_sub = dest_sub.Substring(1);
 
 
