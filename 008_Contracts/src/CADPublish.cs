@@ -1,3 +1,6 @@
+using Teigha.Core;
+using Teigha.TD;
+
 namespace Contracts.Data
 {
     /// <summary>
@@ -38,7 +41,15 @@ namespace Contracts.Data
     {
         public CADPublishFrameSetting OLEFrame = CADPublishFrameSetting.Unknown;
         public CADPublishFrameSetting ImageFrame = CADPublishFrameSetting.Unknown;
+        public ushort ImagesDPI;
+        public ushort GeometryDPI;
+        public ushort HatchDPI;
         public bool UseDCTCompression;
+        public PDFExportParams.PDFExportFlags ExportFlags;
+        public PDFExportParams.ExportHatchesType SolidHatchesType;
+        public PDFExportParams.ExportHatchesType GradientHatchesType;
+        public PDFExportParams.ExportHatchesType OtherHatchesType;
+        public TeighaPlotRotation PlotRotation;
         public bool KeepUnloadedXrefs;
         public CADPlotDeviceInfo PlotDeviceInfo;
         public CADPageParams PageParams;

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Text;
 using Contracts.Data;
+using Teigha.Core;
+using Teigha.TD;
 
 namespace Contracts.Serialization
 {
@@ -96,6 +98,38 @@ namespace Contracts.Serialization
         {
             Write(value != null);
         }
+
+        public void Write(CADPublishSettings value)
+        {
+            Write((int)value.OLEFrame);
+            Write((int)value.ImageFrame);
+            Write(value.ImagesDPI);
+            Write(value.GeometryDPI);
+            Write(value.HatchDPI);
+            Write(value.UseDCTCompression);
+            Write((int)value.ExportFlags);
+            Write((int)value.SolidHatchesType);
+            Write((int)value.GradientHatchesType);
+            Write((int)value.OtherHatchesType);
+            Write((int)value.PlotRotation);
+            Write(value.KeepUnloadedXrefs);
+            Write(value.PlotDeviceInfo != null);
+            if (value.PlotDeviceInfo != null)
+            {
+                WriteNullable(value.PlotDeviceInfo.DeviceName);
+                WriteNullable(value.PlotDeviceInfo.MediaName);
+            }
+            Write(value.PageParams != null);
+            if (value.PageParams != null)
+            {
+                Write(value.PageParams.PaperWidth);
+                Write(value.PageParams.PaperHeight);
+                Write(value.PageParams.LeftMargin);
+                Write(value.PageParams.RightMargin);
+                Write(value.PageParams.TopMargin);
+                Write(value.PageParams.BottomMargin);
+            }
+        }
     }
 
     /// <summary>
@@ -172,6 +206,41 @@ namespace Contracts.Serialization
         public DocumentSpecificData ReadDocumentSpecificData()
         {
             return ReadBoolean() ? new DocumentSpecificData() : null;
+        }
+        public CADPublishSettings ReadCADPublishSettings()
+        {
+            var settings = new CADPublishSettings
+            {
+                OLEFrame = (CADPublishFrameSetting)ReadInt32(),
+                ImageFrame = (CADPublishFrameSetting)ReadInt32(),
+                ImagesDPI = ReadUInt16(),
+                GeometryDPI = ReadUInt16(),
+                HatchDPI = ReadUInt16(),
+                UseDCTCompression = ReadBoolean(),
+                ExportFlags = (PDFExportParams.PDFExportFlags)ReadInt32(),
+                SolidHatchesType = (PDFExportParams.ExportHatchesType)ReadInt32(),
+                GradientHatchesType = (PDFExportParams.ExportHatchesType)ReadInt32(),
+                OtherHatchesType = (PDFExportParams.ExportHatchesType)ReadInt32(),
+                PlotRotation = (TeighaPlotRotation)ReadInt32(),
+                KeepUnloadedXrefs = ReadBoolean()
+            };
+            if (ReadBoolean())
+            {
+                settings.PlotDeviceInfo = new CADPlotDeviceInfo { DeviceName = ReadNullableString(), MediaName = ReadNullableString() };
+            }
+            if (ReadBoolean())
+            {
+                settings.PageParams = new CADPageParams
+                {
+                    PaperWidth = ReadDouble(),
+                    PaperHeight = ReadDouble(),
+                    LeftMargin = ReadDouble(),
+                    RightMargin = ReadDouble(),
+                    TopMargin = ReadDouble(),
+                    BottomMargin = ReadDouble()
+                };
+            }
+            return settings;
         }
     }
 }
