@@ -273,6 +273,8 @@ namespace Common.Utilities
             using (ZipFile zip = new ZipFile(output_file, Encoding.UTF8))
             {
                 zip.UseZip64WhenSaving = Zip64Option.AsNecessary;
+                // The password is set before the entries are added: each entry takes it when added.
+                zip.Password = password;
                 if (recursion)
                 {
                     zip.AddDirectory(directory);
@@ -287,8 +289,6 @@ namespace Common.Utilities
                     }
                 }
 
-                // The password is set after the entries are added.
-                zip.Password = password;
                 zip.Save();
             }
         }
