@@ -149,7 +149,7 @@ namespace ServerInstallation.Tests
                 pane.MasterServerPort = "12x";
                 Assert.False(w.Next());
                 pane.MasterServerPort = "1250";
-                pane.SeedFile = Path.Combine(Temp("seed"), "missing.oblazoSFRS");
+                pane.SeedFile = Path.Combine(Temp("seed"), "missing.seed");
                 Assert.False(w.Next());
                 Assert.Equal(new[] { "Please specify a host address!", "Please specify a master server!",
                     "Please specify a valid master server port!", "Please specify a valid seed file!" }, b.Take());
@@ -224,7 +224,7 @@ namespace ServerInstallation.Tests
                     ToHostSetup(w);
                     var pane = Find<HostSetupStepPane>(w);
                     pane.MasterServer = "master";
-                    pane.SeedFile = Path.Combine(inst, "seed.oblazoSFRS");
+                    pane.SeedFile = Path.Combine(inst, "seed.seed");
                     File.WriteAllText(pane.SeedFile, "seed");
                     Assert.True(w.Next());
                     Assert.Empty(b.Take());
