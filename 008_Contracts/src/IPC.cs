@@ -40,22 +40,22 @@ namespace Contracts.IPC
 
         private void Serve()
         {
-            using (var pipe = new NamedPipeServerStream(_pipe_name, PipeDirection.InOut, _instances,
-                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE))
+            // The pipe is left open after the client goes: the owner may still be writing its last
+            // reply, and it ends the process on disconnect.
+            var pipe = new NamedPipeServerStream(_pipe_name, PipeDirection.InOut, _instances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, SERVER_IN_BUFFER_SIZE, SERVER_OUT_BUFFER_SIZE);
+            pipe.WaitForConnection();
+            _callback.OnAsyncConnect(pipe, out var state);
+            var buffer = new byte[SERVER_IN_BUFFER_SIZE];
+            int read;
+            while ((read = ReadSome(pipe, buffer)) > 0)
             {
-                pipe.WaitForConnection();
-                _callback.OnAsyncConnect(pipe, out var state);
-                var buffer = new byte[SERVER_IN_BUFFER_SIZE];
-                int read;
-                while ((read = ReadSome(pipe, buffer)) > 0)
-                {
-                    // The callback gets exactly the bytes of this read.
-                    var data = new byte[read];
-                    Array.Copy(buffer, data, read);
-                    _callback.OnAsyncMessage(pipe, data, read, state);
-                }
-                _callback.OnAsyncDisconnect(pipe, state);
+                // The callback gets exactly the bytes of this read.
+                var data = new byte[read];
+                Array.Copy(buffer, data, read);
+                _callback.OnAsyncMessage(pipe, data, read, state);
             }
+            _callback.OnAsyncDisconnect(pipe, state);
         }
 
         private static int ReadSome(PipeStream pipe, byte[] buffer)
