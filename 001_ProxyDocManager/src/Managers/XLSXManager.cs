@@ -556,7 +556,7 @@ namespace ProxyDocManager.Managers
 				if (name.StartsWith(prefix))
 				{
 					string value = n.Value;
-					value = value.Replace("\\\"", "");
+					value = value.Replace("\"", "");
 					names[name] = value;
 				}
 			}
