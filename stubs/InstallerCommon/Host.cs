@@ -44,10 +44,13 @@ namespace InstallerCommon
             InstallerGlobals.Version = (string)cfg.Element("Version");
             InstallerGlobals.CustomVariables.SetVariable("ServiceAccount", Environment.UserDomainName + "\\" + Environment.UserName);
 
-            // The plug-in comes packed as InstallerPlugin\INSTALLER.zip; a loose copy also does.
+            // The plug-in comes packed as INSTALLER.zip (in InstallerPlugin or at the top); a loose copy also does.
             string name = (string)cfg.Element("InstallerAssembly");
             string plugin_dir = Path.Combine(pkg, "InstallerPlugin");
             string zip = Path.Combine(plugin_dir, "INSTALLER.zip");
+            // An unpacked installer archive holds it at its top level.
+            if (!File.Exists(zip))
+                zip = Path.Combine(pkg, "INSTALLER.zip");
             if (File.Exists(zip) && new FileInfo(zip).Length > 0)
             {
                 plugin_dir = Path.Combine(Path.GetTempPath(), "installer_plugin_" + Guid.NewGuid());
