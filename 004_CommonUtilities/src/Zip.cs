@@ -285,7 +285,7 @@ namespace Common.Utilities
                     var files = di.GetFiles();
                     foreach (var f in files)
                     {
-                        zip.AddFile(f.FullName);
+                        zip.AddFile(f.FullName, "");
                     }
                 }
 

@@ -25,6 +25,7 @@ namespace SynergyFileServerContracts
     [KnownType(typeof(MasterShareRemap))]
     [KnownType(typeof(ChangeWatchFile))]
     [KnownType(typeof(FinaliseWatchFolder))]
+    [KnownType(typeof(ManageReferences))]
     public abstract class FileOperation
     {
         /// <summary>No timeout for the operation</summary>

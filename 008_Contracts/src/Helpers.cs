@@ -78,8 +78,8 @@ namespace Contracts
 
     /// <summary>
     /// Encrypts what is written to the wrapped stream and decrypts what is read from it, with the
-    /// given Rijndael parameters. Each direction keeps its own cipher state; Flush ends the
-    /// current write block so the peer can read it.
+    /// given Rijndael parameters. Each direction is one encrypted stream for the whole connection:
+    /// Flush passes on the complete blocks written so far, and the final block is written on Dispose.
     /// </summary>
     public class EncryptingStream : Stream
     {
@@ -128,12 +128,6 @@ namespace Contracts
 
         public override void Flush()
         {
-            if (_writer != null)
-            {
-                _writer.FlushFinalBlock();
-                _writer.Dispose();
-                _writer = null;
-            }
             _inner.Flush();
         }
 
@@ -144,7 +138,8 @@ namespace Contracts
         {
             if (disposing)
             {
-                Flush();
+                _writer?.Dispose();
+                _inner.Flush();
                 _reader?.Dispose();
                 _rijndael.Dispose();
                 _inner.Dispose();

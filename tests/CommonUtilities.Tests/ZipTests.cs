@@ -71,9 +71,8 @@ namespace CommonUtilities.Tests
             Write("s/secret.txt", "hidden");
             var zip = P("p.zip");
             Zipper.CompressDirectory(zip, P("s"), false, "pw");
-            // Files are added by full path, so the entry keeps the folder path.
             var name = Assert.Single(Zipper.GetFilesList(zip));
-            Assert.EndsWith("/s/secret.txt", name);
+            Assert.Equal("secret.txt", name);
             Assert.Throws<Ionic.Zip.BadPasswordException>(() => Read(zip, name));
             using (var z = new Ionic.Zip.ZipFile(zip) { Password = "pw" })
             {

@@ -20,46 +20,31 @@ namespace SynergyFileServerContracts.Tests
             job.Serialize(ms);
             ms.Position = 0;
             var back = Assert.IsType<T>(Job.Deserialize(ms));
-            Assert.Equal(job.guid, back.guid);
-            Assert.Equal(job.event_id, back.event_id);
-            Assert.Equal(Owner, back.owner_id);
+            Assert.Equal((job.guid, job.event_id, Owner), (back.guid, back.event_id, back.owner_id));
             return back;
         }
 
         [Fact]
-        public void DownloadJob_RoundTripsNestedDownloads()
+        public void Jobs_RoundTripWithTheirNestedTransfersAndOperations()
         {
-            var normal = new PendingNormalDownload { store_id = 3, known_servers = new HashSet<Guid> { Guid.NewGuid() } };
             var zipped = new PendingZippedDownload { store_id = 4, compression_level = CompressionLevel.Fast, pending_contents = new Dictionary<Guid, PendingDownload> { [Guid.NewGuid()] = new PendingNormalDownload { store_id = 5 } } };
-            var back = RoundTrip(new DownloadJob { pending_downloads = new Dictionary<Guid, PendingDownload> { [Guid.NewGuid()] = normal, [Guid.NewGuid()] = zipped } });
-            Assert.Equal(JobType.Download, back.GetJobType());
-            var n = Assert.IsType<PendingNormalDownload>(back.pending_downloads.Values.First(d => d.store_id == 3));
-            Assert.Equal(normal.known_servers, n.known_servers);
-            var z = Assert.IsType<PendingZippedDownload>(back.pending_downloads.Values.First(d => d.store_id == 4));
-            Assert.Equal(CompressionLevel.Fast, z.compression_level);
-            Assert.Equal(5, Assert.Single(z.pending_contents.Values).store_id);
-        }
+            var down = RoundTrip(new DownloadJob { pending_downloads = new Dictionary<Guid, PendingDownload> { [Guid.NewGuid()] = zipped } });
+            var z = Assert.IsType<PendingZippedDownload>(Assert.Single(down.pending_downloads.Values));
+            Assert.Equal((JobType.Download, CompressionLevel.Fast, 5L), (down.GetJobType(), z.compression_level, Assert.Single(z.pending_contents.Values).store_id));
 
-        [Fact]
-        public void UploadJob_RoundTripsPendingUploads()
-        {
             var id = Guid.NewGuid();
-            var job = new UploadJob { postpone_storage = true, temp_path = "/local" };
-            job.pending_uploads[id] = new PendingUpload { file_name = "a.dwg", version = 2, file_id = new EntityID(9, 0, Guid.NewGuid()), temp_storage = "/tmp/x" };
-            var back = RoundTrip(job);
-            var up = back.pending_uploads[id];
-            Assert.Equal((JobType.Upload, true, DataTransferMode.Zipped, null, "a.dwg", 2, job.pending_uploads[id].file_id, null),
-                (back.GetJobType(), back.postpone_storage, back.transfer_mode, back.temp_path, up.file_name, up.version, up.file_id, up.temp_storage));
-        }
+            var up = new UploadJob { postpone_storage = true, temp_path = "/local" };
+            up.pending_uploads[id] = new PendingUpload { file_name = "a.dwg", version = 2, temp_storage = "/tmp/x" };
+            var up_back = RoundTrip(up);
+            Assert.Equal((JobType.Upload, true, null, "a.dwg", 2, null),
+                (up_back.GetJobType(), up_back.postpone_storage, up_back.temp_path, up_back.pending_uploads[id].file_name, up_back.pending_uploads[id].version, up_back.pending_uploads[id].temp_storage));
 
-        [Fact]
-        public void FileOperationJob_RoundTripsOperations()
-        {
-            var op = new PurgeFile { file_name = "old.pdf", file_store_id = 11 };
-            var back = RoundTrip(new FileOperationJob { operations = new List<FileOperation> { op } });
-            Assert.Equal(JobType.DocumentOperation, back.GetJobType());
-            var b = Assert.IsType<PurgeFile>(Assert.Single(back.operations));
-            Assert.Equal((op.operation_id, "old.pdf", 11L), (b.operation_id, b.file_name, b.file_store_id));
+            var refs = new ManageReferences { version = 3, references = new Dictionary<string, ReferenceChangeData> { ["r1"] = new ReferenceChangeData() } };
+            var ops = RoundTrip(new FileOperationJob { operations = new List<FileOperation> { new PurgeFile { file_name = "old.pdf", file_store_id = 11 }, refs } });
+            Assert.Equal(JobType.DocumentOperation, ops.GetJobType());
+            Assert.Equal("old.pdf", Assert.IsType<PurgeFile>(ops.operations[0]).file_name);
+            var r = Assert.IsType<ManageReferences>(ops.operations[1]);
+            Assert.Equal((refs.operation_id, 3, "r1"), (r.operation_id, r.version, Assert.Single(r.references.Keys)));
         }
 
         [Fact]

@@ -44,13 +44,15 @@ namespace SynergyFileServerContracts.Tests
             listener.Start();
             try
             {
-                // Server: answers "reply:" + everything the client sent.
+                // Server: answers "reply:" + everything the client sent, then "reply:" again after a flush.
                 var server = Task.Run(() =>
                 {
                     using (var s = ServerEncryptionHelper.CreateServerStream(new NetworkStream(listener.AcceptSocket(), true), true))
                     {
                         var reply = Encoding.UTF8.GetBytes("reply:" + new StreamReader(s).ReadToEnd());
                         s.Write(reply, 0, reply.Length);
+                        s.Flush();
+                        s.Write(reply, 0, 6);
                         s.Flush();
                     }
                 });
@@ -85,7 +87,7 @@ namespace SynergyFileServerContracts.Tests
                     await server;
                     Assert.DoesNotContain("reply", Encoding.UTF8.GetString(raw.ToArray()));
                     var plain = aes.CreateDecryptor().TransformFinalBlock(raw.ToArray(), 0, (int)raw.Length);
-                    Assert.Equal("reply:hello server", Encoding.UTF8.GetString(plain));
+                    Assert.Equal("reply:hello serverreply:", Encoding.UTF8.GetString(plain));
                 }
             }
             finally

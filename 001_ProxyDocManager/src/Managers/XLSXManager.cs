@@ -907,7 +907,7 @@ namespace ProxyDocManager.Managers
 														{
 															existing[h.Name] = "";
 															// The value is stored as a quoted string constant;
-															// GetDefinedNames removes escaped quotes when
+															// GetDefinedNames removes the quotes when
 															// reading it back.
 															ef.DefinedNames.AddDefinedName(name, string.Format("\"{0}\"", val), -1);
 														}
