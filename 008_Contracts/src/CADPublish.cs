@@ -9,9 +9,6 @@ namespace Contracts.Data
     public enum CADPublishFrameSetting
     {
         Unknown = -1,
-        Off = 0,
-        DisplayAndPlot = 1,
-        DisplayNotPlot = 2,
     }
 
     public class CADPlotDeviceInfo

@@ -68,6 +68,5 @@ namespace Contracts.Responses
 {
     public class DataOperationResponse<T>
     {
-        public T Data { get; set; }
     }
 }

@@ -32,8 +32,6 @@ namespace Contracts.Data
         public override bool Equals(object obj) => Equals(obj as EntityID);
 
         public override int GetHashCode() => ID.GetHashCode() ^ SubID ^ ServerGUID.GetHashCode();
-
-        public override string ToString() => ID + "_" + ServerGUID;
     }
 
     public enum LogLevel

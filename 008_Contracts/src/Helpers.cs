@@ -194,17 +194,13 @@ namespace Contracts
 
     /// <summary>
     /// Runs the external project tool of a given version. Its path comes from the setting
-    /// TD_PROJECT_TOOL_&lt;version&gt; (an environment variable), or TD_PROJECT_TOOL for any version.
+    /// TD_PROJECT_TOOL_&lt;version&gt; (an environment variable).
     /// </summary>
     public static class TDProjectVersionHelper
     {
         public static void RunTDProjectTool(int version, string args)
         {
             var tool = Environment.GetEnvironmentVariable("TD_PROJECT_TOOL_" + version);
-            if (string.IsNullOrWhiteSpace(tool))
-            {
-                tool = Environment.GetEnvironmentVariable("TD_PROJECT_TOOL");
-            }
             if (string.IsNullOrWhiteSpace(tool))
             {
                 throw new InvalidOperationException("No project tool is set up for version " + version);

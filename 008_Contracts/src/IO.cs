@@ -74,7 +74,7 @@ namespace Contracts.IO
     public static class Directory
     {
         public static bool Exists(string path) => System.IO.Directory.Exists(path);
-        public static DirectoryInfo CreateDirectory(string path) => new DirectoryInfo(System.IO.Directory.CreateDirectory(path).FullName);
+        public static void CreateDirectory(string path) => System.IO.Directory.CreateDirectory(path);
         public static void Delete(string path, bool recursive) => System.IO.Directory.Delete(path, recursive);
         public static string[] GetFiles(string path, string searchPattern, SearchOption searchOption) => System.IO.Directory.GetFiles(path, searchPattern, searchOption);
         public static string[] GetDirectories(string path) => System.IO.Directory.GetDirectories(path);
@@ -88,8 +88,6 @@ namespace Contracts.IO
         {
             _info = new System.IO.DirectoryInfo(path);
         }
-
-        public string FullName => _info.FullName;
 
         public FileInfo[] GetFiles() => _info.GetFiles();
     }

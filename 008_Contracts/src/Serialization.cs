@@ -203,10 +203,6 @@ namespace Contracts.Serialization
             return new DocLayoutReference(ReadNullableString(), ReadNullableString(), ReadNullableString());
         }
 
-        public DocumentSpecificData ReadDocumentSpecificData()
-        {
-            return ReadBoolean() ? new DocumentSpecificData() : null;
-        }
         public CADPublishSettings ReadCADPublishSettings()
         {
             var settings = new CADPublishSettings

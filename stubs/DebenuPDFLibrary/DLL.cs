@@ -7,12 +7,9 @@ namespace DebenuPDFLibraryDLL1211
 	internal class DLL
 	{
 		private static int _last_instance_id;
-		private string _file_name;
-		private string _license_key;
 
 		public DLL(string file_name)
 		{
-			_file_name = file_name;
 		}
 
 		public int CreateLibrary()
@@ -20,10 +17,9 @@ namespace DebenuPDFLibraryDLL1211
 			return Interlocked.Increment(ref _last_instance_id);
 		}
 
-		// The key is only recorded: the stand-in never reports a key as valid.
+		// The stand-in never reports a key as valid.
 		public int DebenuPDFLibraryUnlockKey(int instance_id, string license_key)
 		{
-			_license_key = license_key;
 			return 0;
 		}
 

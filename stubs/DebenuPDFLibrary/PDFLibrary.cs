@@ -24,8 +24,6 @@ namespace DebenuPDFLibraryDLL1211
 
 		private DLL dll;
 		private int instanceID;
-		private string _renderer_file_name;
-		private int _renderer;
 		private int _last_handle;
 		private OpenFile _loaded;
 		private Dictionary<int, OpenFile> _da_files = new Dictionary<int, OpenFile>();
@@ -129,16 +127,14 @@ namespace DebenuPDFLibraryDLL1211
 			}
 		}
 
-		// Only recorded: PDFium does all rendering here.
+		// PDFium does all rendering here: no renderer library is loaded, and none can be selected (0 is failure).
 		public void SetDPLRFileName(string DPLRFileName)
 		{
-			_renderer_file_name = DPLRFileName;
 		}
 
 		public int SelectRenderer(int RendererID)
 		{
-			_renderer = RendererID;
-			return 1;
+			return 0;
 		}
 
 		public int LoadFromFile(string FileName, string Password)
@@ -165,7 +161,7 @@ namespace DebenuPDFLibraryDLL1211
 		}
 
 		/// <summary>
-		/// Renders the pages of the loaded document named by PageRanges ("1-3,5") into one TIFF, a
+		/// Renders the pages of the loaded document named by PageRanges ("1-N") into one TIFF, a
 		/// page per directory. ImageType 1, black and white with CCITT G4 compression, is the only
 		/// type the stand-in writes; Options is not read.
 		/// </summary>
@@ -174,15 +170,10 @@ namespace DebenuPDFLibraryDLL1211
 			List<int> pages = new List<int>();
 			try
 			{
-				foreach (string range in PageRanges.Split(','))
+				string[] ends = PageRanges.Split('-');
+				for (int page = int.Parse(ends[0]); page <= int.Parse(ends[1]); page++)
 				{
-					string[] ends = range.Split('-');
-					int first = int.Parse(ends[0]);
-					int last = int.Parse(ends[ends.Length - 1]);
-					for (int page = first; page <= last; page++)
-					{
-						pages.Add(page);
-					}
+					pages.Add(page);
 				}
 			}
 			catch

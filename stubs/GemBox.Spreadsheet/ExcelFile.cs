@@ -36,16 +36,10 @@ namespace GemBox.Spreadsheet
         // ClosedXML parses a formula when it evaluates it, so this flag changes nothing.
         public bool DelayFormulaParse { get; set; }
 
-        // The format follows the extension: .csv, .html/.htm, anything else XLSX.
+        // Its one caller saves HTML.
         public void Save(string path)
         {
-            string ext = Path.GetExtension(path).ToLowerInvariant();
-            if (ext == ".csv")
-                Save(path, SaveOptions.CsvDefault);
-            else if (ext == ".html" || ext == ".htm")
-                Save(path, new HtmlSaveOptions());
-            else
-                Save(path, SaveOptions.XlsxDefault);
+            Save(path, new HtmlSaveOptions());
         }
 
         public void Save(string path, SaveOptions options)
@@ -173,13 +167,10 @@ namespace GemBox.Spreadsheet
             _workbook = workbook;
         }
 
-        // sheet_index -1 gives a workbook-wide name, else one scoped to that (0-based) sheet.
+        // sheet_index -1 gives a workbook-wide name, the only kind asked for.
         public void AddDefinedName(string name, string value, int sheet_index)
         {
-            if (sheet_index < 0)
-                _workbook.NamedRanges.Add(name, value);
-            else
-                _workbook.Worksheet(sheet_index + 1).NamedRanges.Add(name, value);
+            _workbook.NamedRanges.Add(name, value);
         }
 
         public IEnumerator<DefinedName> GetEnumerator()
@@ -242,10 +233,6 @@ namespace GemBox.Spreadsheet
         }
 
         // Title is the only key.
-        public string this[BuiltInDocumentProperties key]
-        {
-            get => _properties.Title;
-            set => _properties.Title = value;
-        }
+        public string this[BuiltInDocumentProperties key] => _properties.Title;
     }
 }

@@ -9,10 +9,8 @@ namespace SevenZip
 
     public class SevenZipBase
     {
-        // Recorded only: DotNetZip needs no native library.
-        public static string LibraryPath { get; private set; }
-
-        public static void SetLibraryPath(string path) { LibraryPath = path; }
+        // DotNetZip needs no native library.
+        public static void SetLibraryPath(string path) { }
     }
 
     public class SevenZipCompressor : SevenZipBase
