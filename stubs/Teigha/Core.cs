@@ -22,8 +22,8 @@ namespace Teigha.Core
 {
     // Values match System.IO's FileAccess, FileShare and FileMode.
     [Flags] public enum FileAccessMode { kFileRead = 1, kFileWrite = 2 }
-    public enum FileShareMode { kShareDenyReadWrite = 0, kShareDenyWrite = 1, kShareDenyRead = 2, kShareDenyNo = 3 }
-    public enum FileCreationDisposition { kCreateNew = 1, kCreateAlways = 2, kOpenExisting = 3, kOpenAlways = 4, kTruncateExisting = 5 }
+    public enum FileShareMode { kShareDenyNo = 3 }
+    public enum FileCreationDisposition { kCreateAlways = 2, kOpenExisting = 3 }
 
     public class OdStringArray : List<string> { }
 
@@ -78,15 +78,11 @@ namespace Teigha.Core
 
     public static class Globals
     {
-        internal static string ActivationInfo, ActivationSignature;
         internal static RxSystemServicesImpl Services;
         static OdRxDynamicLinker _linker = new OdRxDynamicLinker();
 
-        // Only keeps what it is given: nothing here checks or reports an activation.
-        public static void odActivate(string userInfo, string userSignature) {
-            ActivationInfo = userInfo;
-            ActivationSignature = userSignature;
-        }
+        // Nothing here checks or reports an activation.
+        public static void odActivate(string userInfo, string userSignature) { }
 
         public static OdRxDynamicLinker odrxDynamicLinker() => _linker;
 
@@ -148,9 +144,9 @@ namespace Teigha.Core
 
     public class PDFExportParams : OdRxObject
     {
-        public enum PDFExportVersions { kPDFv1_0 = 10, kPDFv1_1, kPDFv1_2, kPDFv1_3, kPDFv1_4, kPDFv1_5, kPDFv1_6 }
-        [Flags] public enum PDFExportFlags { kZeroFlag = 0, kEmbededTTF = 1, kSHXTextAsGeometry = 2, kTTFTextAsGeometry = 4, kFlateCompression = 8, kASCIIHexEncoding = 16, kExportHyperlinks = 32, kZoomToExtentsMode = 64 }
-        public enum ExportHatchesType { kBitmap, kDrawing, kPdfPaths }
+        public enum PDFExportVersions { kPDFv1_4, kPDFv1_5 }
+        [Flags] public enum PDFExportFlags { kSHXTextAsGeometry = 2, kTTFTextAsGeometry = 4, kFlateCompression = 8, kASCIIHexEncoding = 16, kZoomToExtentsMode = 64 }
+        public enum ExportHatchesType { }
 
         internal OdDbDatabase Db;
         internal OdStreamBuf Output;

@@ -14,15 +14,15 @@ using Teigha.Core;
 
 namespace Teigha.TD
 {
-    public enum OpenMode { kNotOpen = -1, kForRead, kForWrite, kForNotify }
-    public enum SaveType { kDwg, kDxf }
+    public enum OpenMode { kForRead, kForWrite }
+    public enum SaveType { kDwg }
     public enum DwgVersion { vAC12, vAC14, vAC15, vAC18, vAC21, vAC24, vAC27, vAC32 }
-    public enum XrefStatus { kXrfNotAnXref, kXrfResolved, kXrfUnloaded, kXrfUnreferenced, kXrfFileNotFound, kXrfUnresolved }
+    public enum XrefStatus { kXrfNotAnXref, kXrfResolved, kXrfUnloaded, kXrfFileNotFound }
     public enum TeighaPlotRotation { _0degrees, _90degrees, _180degrees, _270degrees }
 
     public class OdDbBaseHostAppServices : OdRxObject
     {
-        public enum FindFileHint { kDefault, kFontFile, kXRefDrawing, kStyleSheetFile, kUnderlayFile }
+        public enum FindFileHint { kStyleSheetFile }
 
         // Plain rule: a file that exists as named is found; anything else is not ("").
         public virtual string findFile(string file_name, OdRxObject pDb, FindFileHint hint) =>
@@ -37,7 +37,7 @@ namespace Teigha.TD
         public OdDbDatabase readFile(string file, bool allowCPConversion, bool partialLoad, FileShareMode share) {
             var doc = XDocument.Load(file);
             if (doc.Root.Name != "drawing") throw new OdError("Not a drawing file: " + file);
-            return new OdDbDatabase(doc, file);
+            return new OdDbDatabase(doc, file) { Host = this };
         }
 
         public OdDbPlotSettingsValidator plotSettingsValidator() => new OdDbPlotSettingsValidator();
@@ -74,6 +74,7 @@ namespace Teigha.TD
     public class OdDbDatabase : OdRxObject
     {
         internal readonly XDocument Doc;
+        internal OdDbBaseHostAppServices Host;
         readonly string _file;
         readonly DwgVersion _original;
         readonly Stack<XElement> _transactions = new Stack<XElement>();
@@ -171,7 +172,7 @@ namespace Teigha.TD
 
     public class OdResBuf : OdRxObject
     {
-        public enum ValueType { kRtNone = 5000, kRtInt16 = 5003 }
+        public enum ValueType { kRtInt16 }
         internal object Value;
         public static OdResBuf createObject() => new OdResBuf();
         public void setRestype(int type) { }
@@ -284,8 +285,8 @@ namespace Teigha.TD
 
     public class OdDbField : OdDbObject
     {
-        [Flags] public enum FieldCodeFlag { kFieldCode = 1, kEvaluatedText = 2, kAddMarkers = 0x10, kStripOptions = 0x40, kPreserveFields = 0x80, kTextField = 0x100 }
-        public enum EvalOption { kDisable = 0, kOnOpen = 1, kOnSave = 2, kOnPlot = 4, kOnRegen = 16, kOnDemand = 32, kAutomatic = 63 }
+        [Flags] public enum FieldCodeFlag { kAddMarkers = 0x10, kStripOptions = 0x40, kPreserveFields = 0x80, kTextField = 0x100 }
+        public enum EvalOption { kAutomatic }
 
         // Until setField gives it an owner, a new field keeps its code on an element of its own.
         public static OdDbField createObject() => new OdDbField { E = new XElement("field"), Kind = "field" };
@@ -389,7 +390,7 @@ namespace Teigha.TD
 
     public class OdDbPlotSettings : OdDbObject
     {
-        public enum PlotType { kDisplay, kExtents, kLimits, kView, kWindow, kLayout }
+        public enum PlotType { }
 
         public static OdDbPlotSettings createObject() => new OdDbPlotSettings { E = new XElement("plotsettings") };
 
@@ -462,7 +463,14 @@ namespace Teigha.TD
         // The device list is fixed, so there is nothing to refresh.
         public void refreshLists(OdDbPlotSettings ps) { }
 
-        public void setCurrentStyleSheet(OdDbPlotSettings ps, string name) => ps.S("stylesheet", name);
+        // The table is looked for as the SDK does, through the drawing's host app services; a
+        // table not found there is refused.
+        public void setCurrentStyleSheet(OdDbPlotSettings ps, string name) {
+            if (!File.Exists(ps.Db.Host.findFile(name, ps.Db, OdDbBaseHostAppServices.FindFileHint.kStyleSheetFile)))
+                throw new OdError("eFileNotFound: plot style table " + name);
+            ps.S("stylesheet", name);
+        }
+
         public void setPlotRotation(OdDbPlotSettings ps, TeighaPlotRotation rotation) => ps.S("rotation", (int) rotation);
         public void setPlotOrigin(OdDbPlotSettings ps, double x, double y) => ps.SN("origin", x, y);
         public void setPlotWindowArea(OdDbPlotSettings ps, double xmin, double ymin, double xmax, double ymax) => ps.SN("window", xmin, ymin, xmax, ymax);
