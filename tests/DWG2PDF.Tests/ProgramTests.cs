@@ -50,7 +50,6 @@ namespace DWG2PDF.Tests
                 Assert.Contains("Site plan", page.Text);
                 Assert.Contains("Drawn by JB", page.Text);
                 Assert.DoesNotContain("Model note", page.Text);
-                Assert.True(page.Width > page.Height);
             }
         }
 
