@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.Odbc;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -71,7 +72,28 @@ namespace ServerInstallation
             var upgrader = new DBUpgrader();
             upgrader.Log += log;
             // The panes offer no login fields, so Windows authentication is used.
-            return upgrader.RunUpgrade(vars.GetVariable("DBInstance").ToString(), vars.GetVariable("DBName").ToString(), "", "");
+            string server = vars.GetVariable("DBInstance").ToString(), db = vars.GetVariable("DBName").ToString();
+            if (!upgrader.RunUpgrade(server, db, "", ""))
+                return false;
+            // "Full" or "Simple" sets the database's recovery model; "Use System Default" leaves it.
+            string recovery = vars.GetVariable("DBRecoveryMode")?.ToString();
+            if (recovery != "Full" && recovery != "Simple")
+                return true;
+            try
+            {
+                using (var cn = new OdbcConnection("DRIVER={SQL Server};Server=" + server))
+                {
+                    cn.Open();
+                    new OdbcCommand("ALTER DATABASE [" + db.Replace("]", "]]") + "] SET RECOVERY " + recovery.ToUpperInvariant(), cn).ExecuteNonQuery();
+                }
+            }
+            catch (Exception e)
+            {
+                log("Unable to set the recovery model! Error :- " + e.Message, true);
+                return false;
+            }
+            log("Recovery model set to " + recovery.ToUpperInvariant(), false);
+            return true;
         }
     }
 }
