@@ -103,6 +103,8 @@ namespace InstallerCommon
     public class InstallerManager
     {
         public const string RECORD_FILE = "installed_version.txt";
+        /// <summary>The settings a finished install held, one Name=Value a line.</summary>
+        public const string SETTINGS_FILE = "installed_settings.txt";
 
         public static InstallerManager Instance { get; } = new InstallerManager();
 
@@ -120,6 +122,7 @@ namespace InstallerCommon
         {
             Directory.CreateDirectory(InstallerGlobals.InstallationLocation);
             File.WriteAllText(Path.Combine(InstallerGlobals.InstallationLocation, RECORD_FILE), InstallerGlobals.Version);
+            File.WriteAllLines(Path.Combine(InstallerGlobals.InstallationLocation, SETTINGS_FILE), InstallerGlobals.CustomVariables.All.Select(v => v.Key + "=" + v.Value));
         }
     }
 

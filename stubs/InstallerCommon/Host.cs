@@ -25,7 +25,10 @@ namespace InstallerCommon
                 return -1;
             }
             var plugin = Load(args[0]);
-            foreach (string a in args.Skip(1).Where(a => a.Contains("=")))
+            // The settings a finished install stored come first, so arguments given now win.
+            string stored = Path.Combine(InstallerGlobals.InstallationLocation, InstallerManager.SETTINGS_FILE);
+            var settings = (File.Exists(stored) ? File.ReadAllLines(stored) : new string[0]).Concat(args.Skip(1));
+            foreach (string a in settings.Where(a => a.Contains("=")))
                 InstallerGlobals.CustomVariables.SetVariable(a.Substring(0, a.IndexOf('=')), a.Substring(a.IndexOf('=') + 1));
             Application.EnableVisualStyles();
             var form = new WizardForm(plugin);
