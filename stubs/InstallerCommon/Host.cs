@@ -77,7 +77,7 @@ namespace InstallerCommon
         }
     }
 
-    /// <summary>The wizard window: title, description, the step's controls, Help/Back/Next.</summary>
+    /// <summary>The wizard window: title, description, the step's controls, Help/Next.</summary>
     public class WizardForm : Form
     {
         class Page { public List<Control> controls = new List<Control>(); public string title, description; }
@@ -85,13 +85,12 @@ namespace InstallerCommon
         readonly InstallerPlugin _plugin;
         readonly List<InstallerStep> _steps;
         readonly Dictionary<InstallerStep, Page> _pages = new Dictionary<InstallerStep, Page>();
-        readonly Stack<int> _shown = new Stack<int>();
         int _index = -1;
         bool _done;
         readonly Label _title = new Label { Dock = DockStyle.Top, Height = 24, Font = new Font(FontFamily.GenericSansSerif, 11, FontStyle.Bold) };
         readonly Label _description = new Label { Dock = DockStyle.Top, Height = 36 };
         readonly Panel _content = new Panel { Dock = DockStyle.Fill };
-        readonly Button _help = new Button { Text = "Help" }, _back = new Button { Text = "< Back" }, _next = new Button { Text = "Next >" };
+        readonly Button _help = new Button { Text = "Help" }, _next = new Button { Text = "Next >" };
         readonly TextBox _output = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
 
         public WizardForm(InstallerPlugin plugin)
@@ -101,10 +100,9 @@ namespace InstallerCommon
             Text = InstallerGlobals.InstallerName;
             ClientSize = new Size(560, 460);
             var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 34, FlowDirection = FlowDirection.RightToLeft };
-            buttons.Controls.AddRange(new Control[] { _next, _back, _help });
+            buttons.Controls.AddRange(new Control[] { _next, _help });
             Controls.AddRange(new Control[] { _content, buttons, _description, _title });
             _next.Click += (s, e) => { if (_done) Close(); else Next(); };
-            _back.Click += (s, e) => Back();
             _help.Click += (s, e) => ShowHelp();
             Load += (s, e) => Next();
         }
@@ -123,26 +121,12 @@ namespace InstallerCommon
             {
                 ShowStep(i);
                 if (_plugin.ShouldShow(_steps[i]))
-                {
-                    _shown.Push(i);
                     return true;
-                }
                 if (!_steps[i].Commit())
-                {
-                    _shown.Push(i);
                     return false;
-                }
             }
             RunInstall();
             return true;
-        }
-
-        public void Back()
-        {
-            if (_shown.Count < 2)
-                return;
-            _shown.Pop();
-            ShowStep(_shown.Peek());
         }
 
         void ShowStep(int i)
@@ -162,7 +146,6 @@ namespace InstallerCommon
             _content.Controls.Clear();
             _content.Controls.AddRange(page.controls.ToArray());
             _help.Visible = step.HasHelp;
-            _back.Enabled = _shown.Count > 0;
         }
 
         void ShowHelp()
@@ -191,7 +174,7 @@ namespace InstallerCommon
             _description.Text = "";
             _content.Controls.Clear();
             _content.Controls.Add(_output);
-            _back.Enabled = _next.Enabled = _help.Visible = false;
+            _next.Enabled = _help.Visible = false;
             Succeeded = _plugin.Install(Log);
             if (Succeeded)
                 InstallerManager.Instance.WriteRecord();
