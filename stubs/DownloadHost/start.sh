@@ -21,10 +21,12 @@ if [ ! -f "$STATE/host.pfx" ]; then
   openssl pkcs12 -export -in "$STATE/cert.pem" -inkey "$STATE/key.pem" -out "$STATE/host.pfx" \
     -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 fi
+# A new certificate of the same name: the first cert-sync only drops the old one, the second adds it.
+cert-sync --user "$STATE/cert.pem" >/dev/null
 cert-sync --user "$STATE/cert.pem" >/dev/null
 grep -q "[[:space:]]$HOST\$" /etc/hosts || echo "127.0.0.1 $HOST" >> /etc/hosts
 [ -f "$STATE/pid" ] && kill "$(cat "$STATE/pid")" 2>/dev/null || true
 mono "$SERVER" "$STATE/host.pfx" "$STATE/package" 443 > "$STATE/log" 2>&1 &
 echo $! > "$STATE/pid"
-for i in $(seq 50); do grep -q ready "$STATE/log" && exit 0; sleep 0.2; done
-cat "$STATE/log" >&2; exit 1
+for i in $(seq 50); do grep -qx ready "$STATE/log" && exit 0; sleep 0.2; done
+echo "The download host did not start:" >&2; cat "$STATE/log" >&2; exit 1
