@@ -17,7 +17,7 @@ namespace ServerInstallation.ModeSetup
 
 		public override void BuildGUI(ref List<Control> controls, out string title, out string description)
 		{
-			title = "oblazo Synergy Server Installation Mode";
+			title = "Server Installation Mode";
 
 			description = "Choose whether to install a new server or upgrade an existing one";
 
