@@ -161,6 +161,8 @@ namespace ProxyDocManager.Managers
 				{
 					_stream.WriteTo(fs);
 				}
+				// Reference changes made since the document was loaded are made again
+				_ref_edits.ForEach(edit => ForEachReference(edit, file));
 			}
 		}
 
@@ -173,7 +175,9 @@ namespace ProxyDocManager.Managers
 				{
 					foreach (Paragraph p in GetParagraphs())
 					{
-						sw.WriteLine(string.Concat(GetTexts(p).Select(t => t.Text)));
+						// Tabs and breaks read as whitespace
+						sw.WriteLine(string.Concat(p.Descendants().Where(e => e.Ancestors<Paragraph>().First() == p)
+							.Select(e => e is Text ? e.InnerText : e is TabChar ? "\t" : e is Break ? sw.NewLine : "")));
 					}
 				}
 				return temp_file;
@@ -260,7 +264,7 @@ namespace ProxyDocManager.Managers
 		{
 			try
 			{
-				ForEachReference(rel =>
+				Func<XElement, bool> edit = rel =>
 				{
 					// An encoded target still matches the caller's plain file name
 					string target = (string)rel.Attribute("Target");
@@ -285,7 +289,12 @@ namespace ProxyDocManager.Managers
 					}
 					rel.SetAttributeValue("Target", new_target.Replace("\\", "/"));
 					return true;
-				});
+				};
+				if (_document != null)
+				{
+					_ref_edits.Add(edit);
+				}
+				ForEachReference(edit);
 			}
 			catch (Exception)
 			{
@@ -298,9 +307,9 @@ namespace ProxyDocManager.Managers
 		/// XLSXManager does, because the packaging under Mono rewrites every target of a changed
 		/// relationship part through Uri.ToString (lower-case scheme, a trailing '/', unescaped).
 		/// </summary>
-		private void ForEachReference(Func<XElement, bool> edit)
+		private void ForEachReference(Func<XElement, bool> edit, string file = null)
 		{
-			using (ZipFile zip = ZipFile.Read(_file))
+			using (ZipFile zip = ZipFile.Read(file ?? _file))
 			{
 				Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
 				foreach (ZipEntry entry in zip.Entries.Where(e => e.FileName.EndsWith(".rels")))
@@ -433,7 +442,7 @@ namespace ProxyDocManager.Managers
 				}
 			}
 
-			// The results of the DOCPROPERTY fields that show them, simple or complex
+			// The results of the DOCPROPERTY fields that show them
 			foreach (Paragraph p in GetParagraphs())
 			{
 				foreach (SimpleField f in p.Descendants<SimpleField>())
@@ -442,29 +451,6 @@ namespace ProxyDocManager.Managers
 					{
 						SetTexts(f.Descendants<Text>().ToList(), v);
 					}
-				}
-
-				foreach (FieldCode code in p.Descendants<FieldCode>().ToList())
-				{
-					if (!name_vals.TryGetValue(GetFieldProperty(code.Text), out string v))
-					{
-						continue;
-					}
-
-					// The result is the text of the runs between the separate and end marks
-					List<Text> result = new List<Text>();
-					bool separated = false;
-					foreach (OpenXmlElement run in code.Parent.ElementsAfter())
-					{
-						FieldChar fc = run.GetFirstChild<FieldChar>();
-						if (fc != null && fc.FieldCharType.Value == FieldCharValues.End)
-							break;
-						if (fc != null && fc.FieldCharType.Value == FieldCharValues.Separate)
-							separated = true;
-						else if (separated)
-							result.AddRange(run.Descendants<Text>());
-					}
-					SetTexts(result, v);
 				}
 			}
 		}
@@ -562,6 +548,12 @@ namespace ProxyDocManager.Managers
 			// Loaded once into memory; all edits go there until EndSave writes it out
 			if (_document == null)
 			{
+				// Mono opens what is not a Word document as an empty package, read-write without an error:
+				// read it first, so that such a file fails here and EndSave never writes over it
+				using (WordprocessingDocument doc = WordprocessingDocument.Open(_file, false))
+				{
+					_ = doc.MainDocumentPart.Document;
+				}
 				_stream = new MemoryStream();
 				using (FileStream fs = File.OpenRead(_file))
 				{
@@ -772,6 +764,7 @@ namespace ProxyDocManager.Managers
 		private WordprocessingDocumentType _doc_type;
 		private WordprocessingDocument _document;
 		private MemoryStream _stream;
+		private readonly List<Func<XElement, bool>> _ref_edits = new List<Func<XElement, bool>>();
 		private string _file = "";
 		#endregion
 	}
