@@ -171,7 +171,8 @@ namespace DebenuPDFLibraryDLL1211
 			try
 			{
 				string[] ends = PageRanges.Split('-');
-				for (int page = int.Parse(ends[0]); page <= int.Parse(ends[1]); page++)
+				int last = int.Parse(ends[1]);
+				for (int page = int.Parse(ends[0]); page <= last; page++)
 				{
 					pages.Add(page);
 				}
