@@ -103,7 +103,7 @@ namespace InstallerCommon
     public class InstallerManager
     {
         public const string RECORD_FILE = "installed_version.txt";
-        /// <summary>The settings a finished install held, one Name=Value a line.</summary>
+        /// <summary>The settings a finished install held, one Name=Value a line; the install mode is each run's own choice and is not kept.</summary>
         public const string SETTINGS_FILE = "installed_settings.txt";
 
         public static InstallerManager Instance { get; } = new InstallerManager();
@@ -122,7 +122,7 @@ namespace InstallerCommon
         {
             Directory.CreateDirectory(InstallerGlobals.InstallationLocation);
             File.WriteAllText(Path.Combine(InstallerGlobals.InstallationLocation, RECORD_FILE), InstallerGlobals.Version);
-            File.WriteAllLines(Path.Combine(InstallerGlobals.InstallationLocation, SETTINGS_FILE), InstallerGlobals.CustomVariables.All.Select(v => v.Key + "=" + v.Value));
+            File.WriteAllLines(Path.Combine(InstallerGlobals.InstallationLocation, SETTINGS_FILE), InstallerGlobals.CustomVariables.All.Where(v => v.Key != "InstallMode").Select(v => v.Key + "=" + v.Value));
         }
     }
 
