@@ -16,10 +16,12 @@ namespace Common.Utilities
         public static string BackslashEscapeLikeParameter(string project_name) // Extracted out for unit testing
         {
             // https://stackoverflow.com/questions/9989414/escape-special-characters-in-a-sqlparameter
-            // Need to escape '[' first otherwise it escapes subsequent ']'
-            return project_name.Replace("[", @"\[")
+            // The escape character itself goes first, then '[' (otherwise it escapes subsequent ']')
+            return project_name.Replace(@"\", @"\\")
+                            .Replace("[", @"\[")
                             .Replace("]", @"\]")
-                            .Replace("_", @"[_]");
+                            .Replace("_", @"[_]")
+                            .Replace("%", @"[%]");
         }
     }
 }

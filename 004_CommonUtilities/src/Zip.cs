@@ -372,7 +372,7 @@ namespace Common.Utilities
         {
             var entry_to_process = _zip_file.Entries.FirstOrDefault(x => x.FileName == file_in_archive);
             if (entry_to_process == null) return;
-            using (var entry_stream = entry_to_process.InputStream)
+            using (var entry_stream = entry_to_process.OpenReader())
             {
                 processor?.Invoke(entry_stream);
             }

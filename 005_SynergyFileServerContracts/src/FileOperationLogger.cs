@@ -104,7 +104,7 @@ namespace SynergyFileServerContracts
         public void AddCompletedFile()
         {
             // These counts are only reported by LogOperationComplete and are never reset.
-            ++_num_completed;
+            Interlocked.Increment(ref _num_completed);
         }
 
         /// <summary>
@@ -112,7 +112,7 @@ namespace SynergyFileServerContracts
         /// </summary>
         public void AddFailedFile()
         {
-            ++_num_failed;
+            Interlocked.Increment(ref _num_failed);
         }
 
         /// <summary>

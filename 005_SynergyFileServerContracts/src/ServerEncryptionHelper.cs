@@ -65,18 +65,19 @@ namespace SynergyFileServerContracts
                     return;
                 }
 
-                // If ImportCspBlob throws, _rsa stays assigned, so later calls return early and
-                // Sign and CreateServerStream no longer throw InvalidOperationException.
-                _rsa = new RSACryptoServiceProvider();
+                // The provider is published only once the key pair is imported, so a failed
+                // import leaves the helper uninitialised and Sign never sees a half-made key.
+                var rsa = new RSACryptoServiceProvider();
 
                 // No need to keep the key in the CSP.
                 // This enables multiple instances with different key pairs to be present.
-                _rsa.PersistKeyInCsp = false;
+                rsa.PersistKeyInCsp = false;
 
                 // Import the key pair.
                 // Public key only is not supported as we cannot decrypt data or sign.
-                _rsa.ImportCspBlob(key_pair);
+                rsa.ImportCspBlob(key_pair);
 
+                _rsa = rsa;
                 return;
             }
         }
@@ -248,6 +249,11 @@ namespace SynergyFileServerContracts
                 // The client must send the same framing: an Int32 length, then the RSA-encrypted
                 // session parameters.
                 int num_bytes = br.ReadInt32();
+                // RSA output is never longer than the key, so a larger count is not a key exchange.
+                if (num_bytes < 0 || num_bytes > _rsa.KeySize / 8)
+                {
+                    throw new InvalidDataException("Invalid key exchange length " + num_bytes);
+                }
                 encrypted_rijndael_params = br.ReadBytes(num_bytes);
             }
             // true selects OAEP padding, so the client must encrypt with OAEP. With a 2048-bit key

@@ -79,7 +79,7 @@ namespace CommonUtilities.Tests
         [Fact]
         public void BackslashEscapeLikeParameter_EscapesBracketsAndUnderscore()
         {
-            Assert.Equal(@"p\[1\][_]x%", SqlHelper.BackslashEscapeLikeParameter("p[1]_x%"));
+            Assert.Equal(@"p\[1\][_]x[%]", SqlHelper.BackslashEscapeLikeParameter("p[1]_x%"));
         }
     }
 }

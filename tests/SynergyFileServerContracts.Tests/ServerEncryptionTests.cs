@@ -1,5 +1,7 @@
 using Contracts.ServiceContracts;
 using SynergyFileServerContracts;
+using System;
+using System.Linq;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -93,6 +95,44 @@ namespace SynergyFileServerContracts.Tests
             finally
             {
                 listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void CreateServerStream_RefusesAKeyExchangeLongerThanTheKey()
+        {
+            var bytes = new MemoryStream();
+            new BinaryWriter(bytes).Write(int.MaxValue - 64);
+            bytes.Position = 0;
+            Assert.Throws<InvalidDataException>(() => ServerEncryptionHelper.CreateServerStream(bytes));
+        }
+
+        [Fact]
+        public void Initialise_AfterAFailedImport_TakesTheNextKeyPair()
+        {
+            // The key pair is held per process, so this runs in a new application domain.
+            var domain = AppDomain.CreateDomain("initialise", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(FailedImport.ThenInitialise);
+                Assert.Equal(true, domain.GetData("key pair taken"));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+    }
+
+    static class FailedImport
+    {
+        public static void ThenInitialise()
+        {
+            try { ServerEncryptionHelper.Initialise(new byte[] { 1, 2, 3 }); } catch (Exception) { }
+            using (var rsa = new RSACryptoServiceProvider(1024))
+            {
+                ServerEncryptionHelper.Initialise(rsa.ExportCspBlob(true));
+                AppDomain.CurrentDomain.SetData("key pair taken", rsa.ExportCspBlob(false).SequenceEqual(ServerEncryptionHelper.PublicKey));
             }
         }
     }
