@@ -313,10 +313,8 @@ namespace InstallerBuilder
                 RecursiveCopy(template_dir + "\\Uninstaller\\" + platform, setup_dir);
                 RecursiveCopy(template_dir + "\\Common", setup_dir);
 
-                // IconFile comes from an optional element. When that element is absent the value
-                // is null, not "", so this test still passes and the icon tool is run with an
-                // empty path.
-                if (data.IconFile != "")
+                // IconFile comes from an optional element: absent (null) or empty, no icon is set.
+                if (!string.IsNullOrEmpty(data.IconFile))
                 {
                     // The first argument is a resource id handed to the icon tool unchanged. The
                     // stub executables and 7zsd.sfx are given different ids.
@@ -361,10 +359,11 @@ namespace InstallerBuilder
 
                     // copy all source files to archivedir
                     Log("Copying files pre compression");
-                    foreach (Component c in data.Components)
-                    {
-                        PrepareComponent(c, archive_dir, data, archive_zf);
-                    }
+                    if (data.Components != null)
+                        foreach (Component c in data.Components)
+                        {
+                            PrepareComponent(c, archive_dir, data, archive_zf);
+                        }
 
                     Log("Packaging files to be installed");
                     // Any earlier archive at this path is deleted so Save writes a new file.
@@ -476,7 +475,7 @@ namespace InstallerBuilder
                 UpdateVersionInfo(setup_dir + "\\7zsd.sfx", version_info);
                 
                 Log("Setting icon for self extractor");
-                if (data.IconFile != "")
+                if (!string.IsNullOrEmpty(data.IconFile))
                 {
                     // The icon is set once on the shared stub, so the uninstaller and the
                     // installer both carry it.
@@ -596,9 +595,9 @@ namespace InstallerBuilder
             {
                 Console.ForegroundColor = ConsoleColor.Red;
                 Log("ERROR! " + ex.Message);
+                Environment.ExitCode = 1;
 
-                // On a failure the tool waits for a key only in interactive mode. The exit code is
-                // not set here, so callers cannot tell failure from success by it.
+                // On a failure the tool waits for a key only in interactive mode.
                 if (_interactive)
                 {
                     Console.WriteLine("Press any key!");
@@ -727,6 +726,9 @@ namespace InstallerBuilder
                 {
                     string res_source = ResolveVariables(source, info);
                     string source_dir = Path.GetDirectoryName(res_source);
+                    // A source with no folder part is in the project file's folder.
+                    if (source_dir == "")
+                        source_dir = ".";
 
 
                     // A source whose folder does not exist stops the whole build. A pattern that

@@ -80,8 +80,9 @@ public class InstallerBuilderTests : IDisposable
         Write("lib64/native.so", "native");
         Write("docs/guide.txt", "guide");
         Write("plugin/Plugin.dll", "plugin");
+        Write("notes.md", "notes");
         string project = Project(@"<Component Name=""Main"" DisplayName=""Main files"" Required=""true"">
-      <Sources><Source Path=""bin\$Platform\*.dll"" /><Source Path=""lib$Platform3264\*"" /></Sources>
+      <Sources><Source Path=""bin\$Platform\*.dll"" /><Source Path=""lib$Platform3264\*"" /><Source Path=""notes.md"" /></Sources>
       <Shortcuts><Shortcut Name=""Demo"" Target=""app.dll"" Path=""Desktop"" /></Shortcuts>
       <Components><Component Name=""Docs"" On=""false""><Sources><Source Path=""docs\*.txt"" /></Sources></Component></Components>
     </Component>");
@@ -96,7 +97,7 @@ public class InstallerBuilderTests : IDisposable
         foreach (string f in new[] { "installer.exe", "uninstaller.exe", "config.xml", "FILE_ARCHIVE.zip", "INSTALLER.zip" })
             Assert.True(File.Exists(Path.Combine(setup, f)), f);
 
-        Assert.Equal(new[] { "Docs/guide.txt", "Main/app.dll", "Main/native.so", "Main/sub/lib.dll" }, Entries(setup + "/FILE_ARCHIVE.zip"));
+        Assert.Equal(new[] { "Docs/guide.txt", "Main/app.dll", "Main/native.so", "Main/notes.md", "Main/sub/lib.dll" }, Entries(setup + "/FILE_ARCHIVE.zip"));
         Assert.Equal(new[] { "Plugin.dll" }, Entries(setup + "/INSTALLER.zip"));
 
         var config = XElement.Load(Path.Combine(setup, "config.xml"));
@@ -121,12 +122,25 @@ public class InstallerBuilderTests : IDisposable
     {
         string project = Project(@"<Component Name=""Main""><Sources><Source Path=""missing\*.dll"" /></Sources></Component>");
 
-        var (_, output) = Build(project, "0");
+        var (code, output) = Build(project, "0");
 
+        Assert.Equal(1, code);
         Assert.Contains("ERROR! missing not found!", output);
         Assert.Contains("ERROR! missing not found!", File.ReadAllText(Path.Combine(work, "build.log")));
         Assert.False(File.Exists(Path.Combine(work, "Setup.exe")));
         Assert.Empty(Directory.GetFileSystemEntries(tmp));
+    }
+
+    [Fact]
+    public void ProjectWithoutComponentsBuilds()
+    {
+        string project = Project("");
+        File.WriteAllText(project, File.ReadAllText(project).Replace("<Components></Components>", ""));
+
+        var (code, output) = Build(project, "0");
+
+        Assert.Equal(0, code);
+        Assert.Contains("Installer created!", output);
     }
 
     [Fact]
