@@ -66,7 +66,11 @@ namespace ServerInstallation
                 ZipFile.ExtractToDirectory(zip_file, package_folder);
                 File.Delete(zip_file);
                 log("Installing SQL Server", false);
-                SQLServerInstaller.DoInstall(package_folder);
+                if (!SQLServerInstaller.DoInstall(package_folder))
+                {
+                    log("SQL Server installation failed", true);
+                    return false;
+                }
             }
 
             var upgrader = new DBUpgrader();
@@ -81,7 +85,7 @@ namespace ServerInstallation
                 return true;
             try
             {
-                using (var cn = new OdbcConnection("DRIVER={SQL Server};Server=" + server))
+                using (var cn = new OdbcConnection(new OdbcConnectionStringBuilder("DRIVER={SQL Server}") { ["Server"] = server }.ConnectionString))
                 {
                     cn.Open();
                     new OdbcCommand("ALTER DATABASE [" + db.Replace("]", "]]") + "] SET RECOVERY " + recovery.ToUpperInvariant(), cn).ExecuteNonQuery();

@@ -75,6 +75,7 @@ namespace ServerInstallation.Tests
                 w.Next();
                 pane = Find<ModeSetupStepPane>(w);
                 Assert.Equal("Upgrade installed", pane.InstallMode);
+                Assert.True(Find(w, "upgrade_installed_radio").Visible);
                 pane.InstallMode = "Upgrade uninstalled";
                 Assert.False(w.Next());
                 Assert.Contains("is already installed!", Assert.Single(b.Take()));

@@ -33,7 +33,7 @@ namespace ServerInstallation.Database
             Process p = Process.Start(setup_exe, arguments);
             p.WaitForExit();
 
-            return true;
+            return p.ExitCode == 0;
         }
 
         public static bool DoManualInstall(string package_folder)
@@ -44,7 +44,7 @@ namespace ServerInstallation.Database
             Process p = Process.Start(setup_exe, arguments);
             p.WaitForExit();
 
-            return true;
+            return p.ExitCode == 0;
         }
     }
 }

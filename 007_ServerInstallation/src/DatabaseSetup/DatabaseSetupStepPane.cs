@@ -107,8 +107,8 @@ namespace ServerInstallation.DatabaseSetup
         public static bool TestConnection(string server, string db, out string error)
         {
             error = "";
-            // The server name is placed into the connection string as it stands.
-            using (OdbcConnection cn = new OdbcConnection("DRIVER={SQL Server};Server=" + server))
+            // The builder quotes a server name that holds ';' or '='.
+            using (OdbcConnection cn = new OdbcConnection(new OdbcConnectionStringBuilder("DRIVER={SQL Server}") { ["Server"] = server }.ConnectionString))
             {
                 try
                 {

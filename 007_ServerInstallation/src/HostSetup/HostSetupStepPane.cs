@@ -102,7 +102,7 @@ namespace ServerInstallation.HostSetup
 		{
 			int port;
 
-			if(MasterServerPort.Length == 0 || !int.TryParse(MasterServerPort, out port))
+			if(MasterServerPort.Length == 0 || !int.TryParse(MasterServerPort, out port) || port < 1 || port > 65535)
 			{
 				MessageBox.Show(this, "Please specify a valid master server port!", InstallerGlobals.InstallerName, MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				return false;

@@ -152,7 +152,7 @@ namespace ServerInstallation.ModeSetup
             this.upgrade_installed_radio.TabStop = true;
             this.upgrade_installed_radio.Text = "Upgrading an existing oblazo Synergy server (which is still installed)";
             this.upgrade_installed_radio.UseVisualStyleBackColor = true;
-            this.upgrade_installed_radio.Visible = false;
+            this.upgrade_installed_radio.Visible = true;
             // 
             // upgrade_uninstalled_radio
             // 

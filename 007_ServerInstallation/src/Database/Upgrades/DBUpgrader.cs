@@ -149,13 +149,14 @@ namespace ServerInstallation.Database.Upgrades
         public bool RunUpgrade(string server, string db, string user, string password)
         {
             // With an empty user the connection string has no credentials and Windows
-            // authentication is used.
-            string conn_str = "DRIVER={SQL Server};Server=" + server + ";Database=" + db;
+            // authentication is used. The builder quotes a value that holds ';' or '='.
+            var conn_str = new OdbcConnectionStringBuilder("DRIVER={SQL Server}") { ["Server"] = server, ["Database"] = db };
             if ( user != "" )
             {
-                conn_str = conn_str + ";User Id=" + user + ";Password=" + password;
+                conn_str["User Id"] = user;
+                conn_str["Password"] = password;
             }
-            return RunUpgrade(conn_str);
+            return RunUpgrade(conn_str.ConnectionString);
         }
     }
 }
