@@ -67,11 +67,15 @@ namespace DWG2PDF.Tests
         {
             var pdf = Path.Combine(_dir, "out.pdf");
 
-            Assert.Contains("Unknown error, Input file does not exist!", Run(Path.Combine(_dir, "none.xml"), pdf).error);
+            var (code, error) = Run(Path.Combine(_dir, "none.xml"), pdf);
+            Assert.Equal(1, code);
+            Assert.Contains("Unknown error, Input file does not exist!", error);
             Assert.False(File.Exists(pdf));
 
             // The export fails (the active layout is not in the drawing) after the output was created.
-            Assert.Contains("Unknown error, Error number : ", Run(Drawing("Gone"), pdf).error);
+            (code, error) = Run(Drawing("Gone"), pdf);
+            Assert.Equal(1, code);
+            Assert.Contains("Unknown error, Error number : ", error);
             Assert.False(File.Exists(pdf));
         }
     }

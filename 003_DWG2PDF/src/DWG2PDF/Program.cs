@@ -146,8 +146,8 @@ namespace DWG2PDF
                         Teigha.TD.TD_Db.odUninitialize();
                         Helpers.odUninit();
                         _system_services = null;
-                        // Exits directly; the catch below only prints the message and the process
-                        // ends with code 0.
+                        // Exits directly; on a failure the catch below prints the message and
+                        // exits with code 1.
                         Environment.Exit(0);
                     }
                 }
@@ -156,6 +156,7 @@ namespace DWG2PDF
             {
                 Console.Error.WriteLine(
                     "Unknown error, " + ex.Message);
+                System.Environment.Exit(1);
             }
         }
     }
