@@ -76,7 +76,7 @@ namespace ProxyDocManager
 					return;
 
 				// The rest of this chunk already belongs to the payload.
-				_current_data.AddRange(data.Skip(amount_to_queue));
+				_current_data.AddRange(data.Skip(amount_to_queue).Take(bytes - amount_to_queue));
 				_expected_size -= _current_data.Count;
 				if (_expected_size > 0)
 					return;

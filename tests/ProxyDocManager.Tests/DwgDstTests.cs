@@ -191,11 +191,12 @@ namespace ProxyDocManager.Tests
                 Assert.Equal(new[] { "J-1", "J-1", "G", "A", "%<\\AcVar CustomDP.Client>%", "B", "J-1" }, found.Select(a => a.value));
                 Assert.Equal("TITLE", found[2].block);
 
-                // A limit of N examines N-1 objects per block record and N-1 references per block.
+                // A limit of N examines N objects per block record and N references per block.
                 Environment.SetEnvironmentVariable("oblazoSynergyLimitDWGObjectsChecked", "2");
                 try
                 {
-                    Assert.Equal(new[] { "-" + Managed, "SecondDRAWN", "Second" + Managed }, Find(s).Select(a => (a.layout ?? "-") + a.full_name));
+                    Assert.Equal(new[] { "-" + Managed, "-" + Managed.Replace("_3_", "_4_"), "FirstDRAWN", "FirstNOTE", "SecondDRAWN", "Second" + Managed },
+                        Find(s).Select(a => (a.layout ?? "-") + a.full_name));
                 }
                 finally
                 {
@@ -224,7 +225,7 @@ namespace ProxyDocManager.Tests
                 s.Call("UpdateAttributes", w => { w.Write(0); w.Write(1); w.Write("Client"); w.Write("Zenith"); });
                 var found = Find(s).ToDictionary(a => (a.layout ?? "-") + a.full_name + a.block, a => a.value);
                 Assert.Equal("J-2", found["-" + Managed]);
-                Assert.Equal("J-2", found["Second" + Managed]);
+                Assert.Equal("J-2", found["Second" + Managed + "TITLE"]);
                 Assert.Equal("global", found["-DRAWNTITLE"]);
                 Assert.Equal("global", found["FirstDRAWNTITLE"]);
                 Assert.Equal("second", found["SecondDRAWNTITLE"]);

@@ -35,6 +35,19 @@ namespace ProxyDocManager.Tests
         }
 
         [Fact]
+        public void CreateIndexableFile_OfAFileTheLibraryCannotOpen_Fails()
+        {
+            using (var s = new Session("PDF"))
+            {
+                var file = s.File("damaged.pdf");
+                File.WriteAllText(file, "%PDF-1.4 damaged");
+                s.Open(file);
+                Assert.Throws<System.Reflection.TargetInvocationException>(() => s.Call("CreateIndexableFile"));
+                Assert.Equal(new[] { file }, Directory.GetFiles(s.Dir));
+            }
+        }
+
+        [Fact]
         public void CreateLINZTiffFrom_WritesEveryPageAt300Dpi()
         {
             using (var s = new Session("PDF"))

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Contracts.Serialization;
 using UglyToad.PdfPig.Content;
@@ -127,6 +130,19 @@ namespace ProxyDocManager.Tests
                 if (!proxy.HasExited)
                     proxy.Kill();
             }
+        }
+
+        [Fact]
+        public void Program_QueuesOnlyTheBytesOfARead()
+        {
+            // One read: a frame's size prefix and its 3-byte payload, in a larger buffer.
+            var buffer = Enumerable.Repeat((byte)0xEE, 64).ToArray();
+            BitConverter.GetBytes(3).CopyTo(buffer, 0);
+            new byte[] { 1, 2, 3 }.CopyTo(buffer, 4);
+            var program = new Program();
+            program.OnAsyncMessage(null, buffer, 7, null);
+            var ops = (List<Program.PipeOp>)typeof(Program).GetField("_pipe_ops", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(program);
+            Assert.Equal(new byte[] { 1, 2, 3 }, Assert.Single(ops).Data);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using ClosedXML.Excel;
 using Contracts;
 using Contracts.Data;
@@ -80,9 +81,10 @@ namespace ProxyDocManager.Tests
                 var file = Book(s, "links.xlsx", wb => wb.AddWorksheet("S").Cell(1, 1).Value = 1);
                 using (var doc = SpreadsheetDocument.Open(file, true))
                 {
+                    // Both links in the relationships of one part.
+                    var part = doc.WorkbookPart.AddNewPart<ExternalWorkbookPart>();
                     foreach (var target in new[] { "file:///C:/Data/other%20book.xlsx", "Sub/plan%20b.xlsx" })
                     {
-                        var part = doc.WorkbookPart.AddNewPart<ExternalWorkbookPart>();
                         var rel = part.AddExternalRelationship(
                             "http://schemas.openxmlformats.org/officeDocument/2006/relationships/externalLinkPath",
                             new Uri(target, UriKind.RelativeOrAbsolute));
@@ -123,6 +125,18 @@ namespace ProxyDocManager.Tests
                     Assert.Equal(1, left.ReadInt32());
                     Assert.Equal(@"D:\New\moved book.xlsx", General.UrlDecodeSynergyPath(left.ReadDocReference().file_path));
                 }
+            }
+        }
+
+        [Fact]
+        public void UpdateReferencedFiles_OfAFileThatCannotBeRead_Fails()
+        {
+            using (var s = new Session("XLSX"))
+            {
+                var file = Book(s, "a.xlsx", wb => wb.AddWorksheet("S"));
+                s.Open(file);
+                File.Delete(file);
+                Assert.Throws<TargetInvocationException>(() => s.Call("UpdateReferencedFiles", w => { w.Write(1); w.Write("old.xlsx"); w.Write("new.xlsx"); }));
             }
         }
 
@@ -226,12 +240,12 @@ namespace ProxyDocManager.Tests
                     ws.PageSetup.Footer.Left.AddText("For [Client Name]");
                 }));
                 var id = new EntityID(42, 0, Server);
-                var reply = s.Call("SubstituteAttributePlaceholders", w =>
+                Action<Contracts.Serialization.SerializingBinaryWriter> client = w =>
                 {
                     w.Write(1);
                     w.Write(new FilePlaceHolder { Name = "Client Name", value = "ACME", attribute = new AttributeInfo { attribute_id = id, name = "Client Name" } });
-                });
-                Assert.True(reply.ReadBoolean());
+                };
+                Assert.True(s.Call("SubstituteAttributePlaceholders", client).ReadBoolean());
 
                 var name = "SynergyAttribute_Client_Name_42_" + Server.ToString().Replace("-", "_");
                 var found = s.Call("FindAttributes");
@@ -253,6 +267,15 @@ namespace ProxyDocManager.Tests
                     Assert.Equal("Globex", cell.GetString());
                     Assert.Equal("\"Globex\"", wb.NamedRanges.NamedRange(name).RefersTo);
                     Assert.Equal("For ACME", wb.Worksheet(1).PageSetup.Footer.Left.GetText(XLHFOccurrence.OddPages));
+
+                    // The workbook has the attribute's name now; another cell with its placeholder.
+                    wb.Worksheet(1).Cell(2, 1).Value = "[Client Name]";
+                    wb.Save();
+                }
+                using (var again = new Session("XLSX"))
+                {
+                    again.Open(saved);
+                    Assert.True(again.Call("SubstituteAttributePlaceholders", client).ReadBoolean());
                 }
             }
         }

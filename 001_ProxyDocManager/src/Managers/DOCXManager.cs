@@ -208,21 +208,14 @@ namespace ProxyDocManager.Managers
 
 		public override bool FindReferences()
 		{
-			try
+			ForEachReference(rel =>
 			{
-				ForEachReference(rel =>
-				{
-					_references.Add((string)rel.Attribute("Target"));
-					return false;
-				});
-
-				// Results build up in _references across calls, as XLSXManager's do
-				return (_references.Count > 0);
-			}
-			catch (Exception)
-			{
+				_references.Add((string)rel.Attribute("Target"));
 				return false;
-			}
+			});
+
+			// Results build up in _references across calls, as XLSXManager's do
+			return (_references.Count > 0);
 		}
 
 		public override List<string> GetReferences()
@@ -262,43 +255,37 @@ namespace ProxyDocManager.Managers
 		// Re-points external targets in the file itself, as XLSXManager does
 		public override void UpdateReferencedFiles(Dictionary<string, string> resolved_refs)
 		{
-			try
+			Func<XElement, bool> edit = rel =>
 			{
-				Func<XElement, bool> edit = rel =>
+				// An encoded target still matches the caller's plain file name
+				string target = (string)rel.Attribute("Target");
+				string res = resolved_refs.ContainsKey(target) ? target : General.UrlDecodeSynergyPath(target);
+				if (!resolved_refs.ContainsKey(res))
 				{
-					// An encoded target still matches the caller's plain file name
-					string target = (string)rel.Attribute("Target");
-					string res = resolved_refs.ContainsKey(target) ? target : General.UrlDecodeSynergyPath(target);
-					if (!resolved_refs.ContainsKey(res))
-					{
-						return false;
-					}
-
-					// Anything but a synergy reference is written as an encoded path; XLinq does the
-					// XML escaping
-					string new_target = resolved_refs[res];
-					if (Uri.TryCreate(new_target, UriKind.Absolute, out Uri uri) &&
-						!string.Equals(uri.Scheme, "synergy12d", StringComparison.OrdinalIgnoreCase))
-					{
-						new_target = (Path.IsPathRooted(new_target) ? "file:///" : "") + HttpUtility.UrlPathEncode(new_target);
-					}
-
-					if (string.IsNullOrWhiteSpace(new_target))
-					{
-						return false;
-					}
-					rel.SetAttributeValue("Target", new_target.Replace("\\", "/"));
-					return true;
-				};
-				if (_document != null)
-				{
-					_ref_edits.Add(edit);
+					return false;
 				}
-				ForEachReference(edit);
-			}
-			catch (Exception)
+
+				// Anything but a synergy reference is written as an encoded path; XLinq does the
+				// XML escaping
+				string new_target = resolved_refs[res];
+				if (Uri.TryCreate(new_target, UriKind.Absolute, out Uri uri) &&
+					!string.Equals(uri.Scheme, "synergy12d", StringComparison.OrdinalIgnoreCase))
+				{
+					new_target = (Path.IsPathRooted(new_target) ? "file:///" : "") + HttpUtility.UrlPathEncode(new_target);
+				}
+
+				if (string.IsNullOrWhiteSpace(new_target))
+				{
+					return false;
+				}
+				rel.SetAttributeValue("Target", new_target.Replace("\\", "/"));
+				return true;
+			};
+			if (_document != null)
 			{
+				_ref_edits.Add(edit);
 			}
+			ForEachReference(edit);
 		}
 
 		/// <summary>

@@ -245,10 +245,10 @@ namespace ProxyDocManager.Managers
 
                 try
                 {
-                    // The working directory is changed for the whole process while the database is
-                    // opened, and is always restored in finally. Other threads see the changed
-                    // directory during this time.
-                    Environment.CurrentDirectory = Contracts.IO.Path.GetDirectoryName(backup);
+                    // The working directory is changed to the sheet set's folder for the whole process
+                    // while the database is opened, and is always restored in finally. Other threads
+                    // see the changed directory during this time.
+                    Environment.CurrentDirectory = Contracts.IO.Path.GetDirectoryName(File);
 
                     var sheetset = new SheetSetManager().OpenDatabase(File, false);
                     var sheetset_struct = sheetset.GetSheetSet();

@@ -205,7 +205,7 @@ namespace ProxyDocManager.Managers
         }
 
         private void ManageDictDefinitions(Dictionary<string, EntityID> new_updates) {
-            var underlayDefs = GetDictDefinitions(UNDERLAY_DICT_NAMES, OpenMode.kForWrite);
+            using (var underlayDefs = GetDictDefinitions(UNDERLAY_DICT_NAMES, OpenMode.kForWrite))
             while (underlayDefs.MoveNext()) {
                 var udl = underlayDefs.Current as OdDbUnderlayDefinition;
                 if (udl != null) {
@@ -221,7 +221,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var rasterDefs = GetDictDefinitions(IMAGE_RASTER_DICT_NAMES, OpenMode.kForWrite);
+            using (var rasterDefs = GetDictDefinitions(IMAGE_RASTER_DICT_NAMES, OpenMode.kForWrite))
             while (rasterDefs.MoveNext()) {
                 var rasterURef = rasterDefs.Current as OdDbRasterImageDef;
                 if (rasterURef != null) {
@@ -236,7 +236,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var dataLinks = GetDictDefinitions(DATA_LINK_DICT_NAMES, OpenMode.kForWrite);
+            using (var dataLinks = GetDictDefinitions(DATA_LINK_DICT_NAMES, OpenMode.kForWrite))
             while (dataLinks.MoveNext()) {
                 var dl = dataLinks.Current as OdDbDataLink;
                 if (dl != null) {
@@ -253,7 +253,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var pc_dicts = GetDictDefinitions(POINT_CLOUD_DICT_NAMES, OpenMode.kForWrite);
+            using (var pc_dicts = GetDictDefinitions(POINT_CLOUD_DICT_NAMES, OpenMode.kForWrite))
             while (pc_dicts.MoveNext()) {
                 // Point cloud entries are wrapped through their native pointer; no type check is
                 // made on the entry.
@@ -423,9 +423,9 @@ namespace ProxyDocManager.Managers
                 var original_dir = System.Environment.CurrentDirectory;
                 _references = new HashSet<DocReference>();
                 try {
-                    // The working directory moves to the parent of the current directory for the
-                    // scan and is always restored in finally.
-                    System.Environment.CurrentDirectory = Contracts.IO.Path.GetDirectoryName(original_dir);
+                    // The working directory moves to the drawing's folder for the scan and is always
+                    // restored in finally.
+                    System.Environment.CurrentDirectory = Contracts.IO.Path.GetDirectoryName(File);
 
                     FindXrefs();
                     FindDictDefinitions();
@@ -466,7 +466,7 @@ namespace ProxyDocManager.Managers
         }
 
         private void FindDictDefinitions() {
-            var underlayDefs = GetDictDefinitions(UNDERLAY_DICT_NAMES, OpenMode.kForRead);
+            using (var underlayDefs = GetDictDefinitions(UNDERLAY_DICT_NAMES, OpenMode.kForRead))
             while (underlayDefs.MoveNext()) {
                 var udl = underlayDefs.Current as OdDbUnderlayDefinition;
                 if (udl != null) {
@@ -475,7 +475,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var rasterDefs = GetDictDefinitions(IMAGE_RASTER_DICT_NAMES, OpenMode.kForRead);
+            using (var rasterDefs = GetDictDefinitions(IMAGE_RASTER_DICT_NAMES, OpenMode.kForRead))
             while (rasterDefs.MoveNext()) {
                 var rasterURef = rasterDefs.Current as OdDbRasterImageDef;
                 if (rasterURef != null) {
@@ -484,7 +484,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var dataLinks = GetDictDefinitions(DATA_LINK_DICT_NAMES, OpenMode.kForRead);
+            using (var dataLinks = GetDictDefinitions(DATA_LINK_DICT_NAMES, OpenMode.kForRead))
             while (dataLinks.MoveNext()) {
                 var dl = dataLinks.Current as OdDbDataLink;
                 if (dl != null) {
@@ -495,7 +495,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var pc_dicts = GetDictDefinitions(POINT_CLOUD_DICT_NAMES, OpenMode.kForRead);
+            using (var pc_dicts = GetDictDefinitions(POINT_CLOUD_DICT_NAMES, OpenMode.kForRead))
             while (pc_dicts.MoveNext()) {
                 var point_cloud_wrapper = GetPointCloudWrapper(pc_dicts.Current);
                 _references.Add(new DocReference(point_cloud_wrapper.GetSourceFile(), ReferenceMode.Attach));
@@ -560,6 +560,7 @@ namespace ProxyDocManager.Managers
                     try {
                         Contracts.IO.File.Copy(tmp_file, file, true);
                     } catch {
+                        Contracts.IO.File.SafeDelete(tmp_file);
                         throw new Exception($"Unable to save to file {_db_file.getFilename()}. Is the file open in another application?");
                     }
 
@@ -589,9 +590,10 @@ namespace ProxyDocManager.Managers
             lock (_lock_obj) {
                 if (_db_file != null) {
                     try {
-                        // Only the database transaction is aborted; the memory transaction from
-                        // BeginSave is left running.
+                        // The database transaction is aborted and the memory transaction from
+                        // BeginSave is stopped.
                         _db_file.abortTransaction();
+                        _mm.StopTransaction(_trans_2nd);
                     } catch (Exception e) {
                         throw new Exception($"Unable to cancel save! Error :- {e.Message}");
                     }
@@ -633,7 +635,7 @@ namespace ProxyDocManager.Managers
         }
 
         private void UpdateDictDefinitions(Dictionary<string, string> new_refs) {
-            var underlayDefs = GetDictDefinitions(UNDERLAY_DICT_NAMES, OpenMode.kForWrite);
+            using (var underlayDefs = GetDictDefinitions(UNDERLAY_DICT_NAMES, OpenMode.kForWrite))
             while (underlayDefs.MoveNext()) {
                 var udl = underlayDefs.Current as OdDbUnderlayDefinition;
                 if (udl != null) {
@@ -647,7 +649,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var rasterDefs = GetDictDefinitions(IMAGE_RASTER_DICT_NAMES, OpenMode.kForWrite);
+            using (var rasterDefs = GetDictDefinitions(IMAGE_RASTER_DICT_NAMES, OpenMode.kForWrite))
             while (rasterDefs.MoveNext()) {
                 var rasterURef = rasterDefs.Current as OdDbRasterImageDef;
                 if (rasterURef != null) {
@@ -661,7 +663,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var dataLinks = GetDictDefinitions(DATA_LINK_DICT_NAMES, OpenMode.kForWrite);
+            using (var dataLinks = GetDictDefinitions(DATA_LINK_DICT_NAMES, OpenMode.kForWrite))
             while (dataLinks.MoveNext()) {
                 var dl = dataLinks.Current as OdDbDataLink;
                 if (dl != null) {
@@ -675,7 +677,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            var pc_dicts = GetDictDefinitions(POINT_CLOUD_DICT_NAMES, OpenMode.kForWrite);
+            using (var pc_dicts = GetDictDefinitions(POINT_CLOUD_DICT_NAMES, OpenMode.kForWrite))
             while (pc_dicts.MoveNext()) {
                 var point_cloud_wrapper = GetPointCloudWrapper(pc_dicts.Current);
                 var public_path = point_cloud_wrapper.GetSourceFile();
@@ -735,9 +737,9 @@ namespace ProxyDocManager.Managers
                                 obj_iter.start();
                                 while (!obj_iter.done()) {
                                     object_count++;
-                                    // Same cap per block record: with a limit of N only N-1
-                                    // entities are examined. Zero means no limit.
-                                    if (_max_number_of_objects_to_check > 0 && object_count >= _max_number_of_objects_to_check) {
+                                    // Same cap per block record: with a limit of N, N entities
+                                    // are examined. Zero means no limit.
+                                    if (_max_number_of_objects_to_check > 0 && object_count > _max_number_of_objects_to_check) {
                                         break;
                                     }
 
@@ -889,7 +891,8 @@ namespace ProxyDocManager.Managers
                         full_name = full_name,
                         value = value,
                         property = prop,
-                        layout = layout
+                        layout = layout,
+                        block = block_name
                     };
                 }
                 
@@ -1250,10 +1253,10 @@ namespace ProxyDocManager.Managers
                             var object_count = 0;
                             foreach (var ref_id in block_references) {
                                 object_count++;
-                                // A positive limit caps references checked per block record. The
-                                // count is incremented first, so with a limit of 3 only the first
-                                // 2 references are read. Zero or unset means no limit.
-                                if (_max_number_of_objects_to_check > 0 && object_count >= _max_number_of_objects_to_check) {
+                                // A positive limit caps references checked per block record: with
+                                // a limit of 3 the first 3 references are read. Zero or unset
+                                // means no limit.
+                                if (_max_number_of_objects_to_check > 0 && object_count > _max_number_of_objects_to_check) {
                                     break;
                                 }
 
@@ -1382,7 +1385,7 @@ namespace ProxyDocManager.Managers
             // Only image references are acted on. Matching raster definitions are unloaded, not
             // removed, and every other reference type in the map is ignored.
             if (refs_to_remove.ContainsKey(ReferenceType.Images)) {
-                var rasterDefs = GetDictDefinitions(IMAGE_RASTER_DICT_NAMES, open_mode);
+                using (var rasterDefs = GetDictDefinitions(IMAGE_RASTER_DICT_NAMES, open_mode))
                 while (rasterDefs.MoveNext()) {
                     var rasterURef = rasterDefs.Current as OdDbRasterImageDef;
                     if (rasterURef != null) {
@@ -1722,8 +1725,9 @@ namespace ProxyDocManager.Managers
                 // Link details are whatever follows the last occurrence of the tooltip's file name
                 // in the connection string. For example, with the file name "a.xlsx" and the
                 // connection string "C:\x\a.xlsx!Sheet1", the details are "!Sheet1". If the name
-                // is absent, LastIndexOf gives -1, so the substring starts at name length - 1.
-                _link_details = connection_string.Substring(connection_string.LastIndexOf(provided_file_name, StringComparison.CurrentCultureIgnoreCase) + provided_file_name.Length);
+                // is absent, there are no details.
+                var name_pos = connection_string.LastIndexOf(provided_file_name, StringComparison.CurrentCultureIgnoreCase);
+                _link_details = name_pos < 0 ? "" : connection_string.Substring(name_pos + provided_file_name.Length);
 
                 // The file path is everything before the first occurrence of the details. When the
                 // details are blank or cannot be found, the whole connection string falls through

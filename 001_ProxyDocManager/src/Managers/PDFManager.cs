@@ -298,9 +298,12 @@ namespace ProxyDocManager.Managers
                 {
                     using (var lib = CreateLibrary())
                     {
-                        // A return of 0 means the open failed; the page count is then taken
-                        // against reference 0, and the file is not closed.
+                        // A return of 0 means the open failed: there is no text to index.
                         pdf_file_ref = lib.Library.DAOpenFileReadOnly(_file, "");
+                        if (pdf_file_ref == 0)
+                        {
+                            return null;
+                        }
 
                         using (var writer = new StreamWriter(path))
                         {

@@ -77,7 +77,7 @@ namespace ProxyDocManager.Managers
 
 				try
 				{
-					using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(file, read_only))
+					using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(file, !read_only))
 					{
 						_doc_type = spreadsheetDocument.DocumentType;		
 					}
@@ -192,7 +192,7 @@ namespace ProxyDocManager.Managers
 			}
 			catch (Exception)
 			{
-				return false;
+				throw;
 			}
 			finally
 			{
@@ -477,11 +477,9 @@ namespace ProxyDocManager.Managers
 									}
 								}
 
-								// Moving to the next TargetMode rather than the next Target= keeps
-								// the loop going. Because pos is a Target= position,
-								// IndexOf("TargetMode", pos + 1) finds the mode of the same
-								// relationship again, and the next pass starts from there.
-								pos = data.IndexOf("TargetMode", pos + 1);
+								// pos is this relationship's Target= position, so the search
+								// from pos + 1 finds the next relationship's Target=.
+								pos = data.IndexOf("Target=", pos + 1);
 							}
 
 							if (changed)
@@ -500,13 +498,14 @@ namespace ProxyDocManager.Managers
 						zip.UpdateEntry(entry_name, files[entry_name]);
 					}
 
-					// Saves back to _file itself. Any failure is swallowed, so the caller cannot
-					// tell that links were left unchanged.
+					// Saves back to _file itself. A failure goes to the caller, so links left
+					// unchanged are not taken as updated.
 					zip.Save();
 				}
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 			finally
 			{
@@ -900,12 +899,11 @@ namespace ProxyDocManager.Managers
 														defined.Add(name);
 
 														// existing is keyed by full defined name from
-														// GetDefinedNames, but here it is checked and filled
-														// with the placeholder name; marking it stops a
-														// second add for the same placeholder.
-														if (!existing.ContainsKey(h.Name))
+														// GetDefinedNames; a name the workbook already has
+														// is not added again.
+														if (!existing.ContainsKey(name))
 														{
-															existing[h.Name] = "";
+															existing[name] = "";
 															// The value is stored as a quoted string constant;
 															// GetDefinedNames removes the quotes when
 															// reading it back.
