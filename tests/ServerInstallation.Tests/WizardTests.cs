@@ -165,7 +165,7 @@ namespace ServerInstallation.Tests
             Ui(b =>
             {
                 var steps = Package("ServerInstallation.dll", Temp("inst")).GetSteps();
-                string css = File.ReadAllText(Path.Combine(Repo, "007_ServerInstallation", "src", "HelpStyles.css"));
+                string css = File.ReadAllText(Path.Combine(Repo, "ServerInstallation", "src", "HelpStyles.css"));
                 foreach (var s in steps.Where(s => s.HasHelp))
                 {
                     Assert.Contains(css, s.HTMLHelp);
