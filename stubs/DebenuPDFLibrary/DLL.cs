@@ -1,5 +1,5 @@
 // Stands in for the native PDF library's entry points (DebenuPDFLibraryDLL1211.dll / ...64DLL1211.dll)
-// that the first commit's piece of PDFLibrary forwards to.
+// that ProxyDocManager's piece of PDFLibrary forwards to.
 using System.Threading;
 
 namespace DebenuPDFLibraryDLL1211

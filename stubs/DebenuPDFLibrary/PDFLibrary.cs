@@ -1,4 +1,4 @@
-// Stands in for the rest of the PDF library's .NET wrapper class (the first commit holds one piece of it).
+// Stands in for the rest of the PDF library's .NET wrapper class (ProxyDocManager holds one piece of it).
 // Text, page counts and merging hand on to PdfPig; page images to PDFtoImage (PDFium); TIFF to LibTiff.Net.
 // As in the library, an int result of 0 means failure (or no handle); non-zero means success or a handle.
 using System;
