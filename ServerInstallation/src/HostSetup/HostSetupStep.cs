@@ -21,11 +21,11 @@ namespace ServerInstallation.HostSetup
 
 			description = "Enter the configuration settings for the server";
 
-			HostSetupStepPane step = new HostSetupStepPane(_is_upgrade);
-			step.Dock = System.Windows.Forms.DockStyle.Fill;
-            controls.Add(step);
+			HostSetupStepPane pane = new HostSetupStepPane(_is_upgrade);
+			pane.Dock = System.Windows.Forms.DockStyle.Fill;
+            controls.Add(pane);
 
-			_target = step;
+			_target = pane;
 		}
 		public override bool HasHelp
 		{

@@ -21,11 +21,11 @@ namespace ServerInstallation.ModeSetup
 
 			description = "Choose whether to install a new server or upgrade an existing one";
 
-			ModeSetupStepPane step = new ModeSetupStepPane();
-			step.Dock = DockStyle.Fill;
-			controls.Add(step);
+			ModeSetupStepPane pane = new ModeSetupStepPane();
+			pane.Dock = DockStyle.Fill;
+			controls.Add(pane);
 
-			_target = step;
+			_target = pane;
 		}
 	}
 }
