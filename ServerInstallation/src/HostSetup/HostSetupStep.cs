@@ -36,10 +36,10 @@ namespace ServerInstallation.HostSetup
 		{
 			get
 			{
-				using (System.IO.StreamReader s = new StreamReader(GetType().Assembly.GetManifestResourceStream("ServerInstallation.HostSetup.HostSetupHelp.html")))
-				using (System.IO.StreamReader s2 = new StreamReader(GetType().Assembly.GetManifestResourceStream("ServerInstallation.HelpStyles.css")))
+				using (System.IO.StreamReader reader = new StreamReader(GetType().Assembly.GetManifestResourceStream("ServerInstallation.HostSetup.HostSetupHelp.html")))
+				using (System.IO.StreamReader styles = new StreamReader(GetType().Assembly.GetManifestResourceStream("ServerInstallation.HelpStyles.css")))
 				{
-					return s.ReadToEnd().Replace("$STYLE", s2.ReadToEnd());
+					return reader.ReadToEnd().Replace("$STYLE", styles.ReadToEnd());
 				}
 			}
 		}
