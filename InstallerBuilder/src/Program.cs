@@ -140,9 +140,9 @@ namespace InstallerBuilder
         /// </summary>
         private static void CreateDataNode(string node_name, string data, XmlNode elem)
         {
-            XmlElement app_name = elem.OwnerDocument.CreateElement(node_name);
-            app_name.InnerText = data;
-            elem.AppendChild(app_name);
+            XmlElement node = elem.OwnerDocument.CreateElement(node_name);
+            node.InnerText = data;
+            elem.AppendChild(node);
         }
 
         /// <summary>
@@ -626,9 +626,6 @@ namespace InstallerBuilder
         /// </summary>
         private static void Sign(string file_to_sign, string sign_args)
         {
-            string sign_tool = AppDomain.CurrentDomain.BaseDirectory + "\\signtool.exe";
-
-
             string args = "sign " + sign_args + " \"" + file_to_sign + "\"";
             // call the signing tool
             Process process = new Process()
