@@ -1,9 +1,5 @@
 namespace Common.Utilities
 {
-    /// <summary>
-    /// Only lines with a number can take a comment; SqlHelper's method has none, so its notes go on
-    /// the class.
-    /// </summary>
     public class SqlHelper
     {
         /// <summary>
