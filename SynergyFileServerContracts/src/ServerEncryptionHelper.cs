@@ -152,9 +152,7 @@ namespace SynergyFileServerContracts
             // would break the OID mapping.
             alg_id = CryptoConfig.MapNameToOID(algorithm.ToString());
 
-            var hash = ha.ComputeHash(data_to_sign);
-
-            return hash;
+            return ha.ComputeHash(data_to_sign);
         }
 
         /// <summary>
