@@ -112,14 +112,14 @@ namespace DWG2PDF
                         thumbnailPageParams.set(210.0, 295.0);
                         pdfParams.pageParams().resize(count);
 
-                        OdPdfExport host = new PdfExportModule(OdRxModule.getCPtr(pdfsExportModule).Handle, false).create();
+                        OdPdfExport exporter = new PdfExportModule(OdRxModule.getCPtr(pdfsExportModule).Handle, false).create();
 
                         // Export PDF with parameters passed
-                        var result = host.exportPdf(pdfParams);
+                        var result = exporter.exportPdf(pdfParams);
                         // Error of PDF export
                         if (result != 0)
                         {
-                            string resultStr = host.exportPdfErrorCode(result);
+                            string resultStr = exporter.exportPdfErrorCode(result);
                             string message = string.Format("Error number : {0}. \n {1}", result, resultStr);
                             // Adds a hint for this error code, which the message ties to the
                             // zoom-to-extents flag and layout page setup.
