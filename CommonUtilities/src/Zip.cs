@@ -193,12 +193,12 @@ namespace Common.Utilities
                 {
                     // The opener runs lazily during Save, so each source file is open only while
                     // its entry is written.
-                    zip.AddEntry(file_name, opener: @file =>
+                    zip.AddEntry(file_name, opener: file =>
                     {
                         // The library may hand back the name with '/' instead of '\'; both forms
                         // are tried against the dictionary keys.
-                        if (!file_dictionary.TryGetValue(@file, out var orig_file_position) &&
-                            !file_dictionary.TryGetValue(@file.Replace("/", "\\"), out orig_file_position)) // Might be windows
+                        if (!file_dictionary.TryGetValue(file, out var orig_file_position) &&
+                            !file_dictionary.TryGetValue(file.Replace("/", "\\"), out orig_file_position)) // Might be windows
                         {
                             throw new Exception("Unexpected error in compress file dictionary: cannot find key " + file_name);
                         }
