@@ -119,11 +119,9 @@ namespace ProxyDocManager.Managers
                             continue;
                         }
 
-                        string layout_name = layout.GetName();
+                        var sheet_number = sheet.GetSheetNumber();
 
-                        var sheet_layout = sheet.GetSheetNumber();
-
-                        layout_callback(layout, sheet_layout);
+                        layout_callback(layout, sheet_number);
                     }
                 }
 
