@@ -784,9 +784,9 @@ namespace ProxyDocManager.Managers
         /// parsed.
         /// </summary>
         private EmbeddedFileAttribute GetAttributeFromTextObject(OdDbObject text, string value) {
-            var fieldDictId = text.getFieldDictionary(OpenMode.kForRead) as OdDbDictionary;
+            var field_dict = text.getFieldDictionary(OpenMode.kForRead) as OdDbDictionary;
 
-            var fields = GetFields(fieldDictId);
+            var fields = GetFields(field_dict);
             if (fields == null || !fields.Any()) {
                 return null;
             }
@@ -855,8 +855,8 @@ namespace ProxyDocManager.Managers
                     var mtext = attrib.getMTextAttribute();
                     value = mtext.contents();
                     if (mtext.hasFields()) {
-                        var fieldDictId = attrib.getFieldDictionary(OpenMode.kForRead) as OdDbDictionary;
-                        var fields = GetFields(fieldDictId);
+                        var field_dict = attrib.getFieldDictionary(OpenMode.kForRead) as OdDbDictionary;
+                        var fields = GetFields(field_dict);
                         if (fields != null && fields.Any()) {
                             // For MText attributes with fields, the raw field code with markers is
                             // returned instead of the evaluated text, so it can be written back as
@@ -1183,8 +1183,8 @@ namespace ProxyDocManager.Managers
                         if (attrib.isMTextAttribute()) {
                             var mtext = attrib.getMTextAttribute();
                             if (mtext.hasFields()) {
-                                var fieldDictId = attrib.getFieldDictionary(OpenMode.kForRead) as OdDbDictionary;
-                                var fields = GetFields(fieldDictId);
+                                var field_dict = attrib.getFieldDictionary(OpenMode.kForRead) as OdDbDictionary;
+                                var fields = GetFields(field_dict);
                                 foreach (var f in fields) {
                                     attrib.removeField(f.objectId());
                                 }
