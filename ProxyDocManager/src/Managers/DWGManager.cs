@@ -1481,7 +1481,7 @@ namespace ProxyDocManager.Managers
                 var layoutFound = false;
                 var intended_layout_name = layout_name;
 
-                var plotPause = false;
+                var zoom_to_extents = false;
                 var openMode = OpenMode.kForWrite;
                 // Searches the layouts by exact, case-sensitive name. On a match mpLayout stays
                 // open for write and is reused below.
@@ -1562,7 +1562,7 @@ namespace ProxyDocManager.Managers
                         custom_settings.PageParams.TopMargin, custom_settings.PageParams.BottomMargin);
                     // Custom page params select zoom-to-extents below. Device-based settings clear
                     // that flag.
-                    plotPause = true;
+                    zoom_to_extents = true;
                     validator.setPlotRotation(plotSettings, custom_settings.PlotRotation);
                 }
 
@@ -1570,7 +1570,7 @@ namespace ProxyDocManager.Managers
                 // page params are given, it holds default values.
                 pdfParams.pageParams().Add(pPageParams);
 
-                if (plotPause) {
+                if (zoom_to_extents) {
                     pdfParams.setExportFlags(pdfParams.exportFlags() | PDFExportParams.PDFExportFlags.kZoomToExtentsMode);
                 } else {
                     pdfParams.setExportFlags(pdfParams.exportFlags() & ~PDFExportParams.PDFExportFlags.kZoomToExtentsMode);
@@ -1600,8 +1600,8 @@ namespace ProxyDocManager.Managers
                         validator.setPlotWindowArea(plotSettings, wminx, wminy, wmaxx, wmaxy);
                         var centered = mpLayout.plotCentered();
                         validator.setPlotCentered(plotSettings, centered);
-                        var exportType = mpLayout.plotType();
-                        validator.setPlotType(plotSettings, exportType);
+                        var plot_type = mpLayout.plotType();
+                        validator.setPlotType(plotSettings, plot_type);
 
                         ers = pdfExport.exportPdf(pdfParams);
                     }
@@ -1609,9 +1609,9 @@ namespace ProxyDocManager.Managers
                     // On any non-zero result the partly written PDF is deleted before throwing.
                     if (ers != 0) {
                         var error = pdfExport.exportPdfErrorCode(ers);
-                        var sb = string.Format("Error number : {0}. \n {1}", ers, error);
+                        var message = string.Format("Error number : {0}. \n {1}", ers, error);
                         Contracts.IO.File.SafeDelete(output_file);
-                        throw new Exception(sb);
+                        throw new Exception(message);
                     }
                 }
             }
