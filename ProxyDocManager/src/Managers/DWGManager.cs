@@ -1479,7 +1479,6 @@ namespace ProxyDocManager.Managers
 
                 OdDbLayout mpLayout = null;
                 var layoutFound = false;
-                var intended_layout_name = layout_name;
 
                 var zoom_to_extents = false;
                 var openMode = OpenMode.kForWrite;
@@ -1492,7 +1491,7 @@ namespace ProxyDocManager.Managers
 
                         if (mpLayout != null) {
                             var layName = mpLayout.getLayoutName();
-                            if (intended_layout_name == layName) {
+                            if (layout_name == layName) {
                                 layoutFound = true;
                                 break;
                             }
@@ -1503,10 +1502,10 @@ namespace ProxyDocManager.Managers
                 }
 
                 if (!layoutFound) {
-                    throw new Exception($"The layout '{intended_layout_name}' was not found in the drawing.");
+                    throw new Exception($"The layout '{layout_name}' was not found in the drawing.");
                 }
 
-                pdfParams.layouts().Add(intended_layout_name);
+                pdfParams.layouts().Add(layout_name);
 
                 var pPageParams = new Teigha.Core.OdGsPageParams();
 
