@@ -919,7 +919,7 @@ namespace ProxyDocManager.Managers
         }
 
         public List<string> GetLayoutNames() {
-            var ordered_list = new Dictionary<int, string>();
+            var layouts_by_tab_order = new Dictionary<int, string>();
             lock (_lock_obj) {
                 // Always go to the layout dictionary for on the fly data
                 var layoutDictId = _db_file.getLayoutDictionaryId();
@@ -938,7 +938,7 @@ namespace ProxyDocManager.Managers
                         if (iter.getObject() is OdDbLayout layout) {
                             // Tab order is used as the key, so two layouts with the same tab order
                             // throw on Add.
-                            ordered_list.Add(layout.getTabOrder(), layout.getLayoutName());
+                            layouts_by_tab_order.Add(layout.getTabOrder(), layout.getLayoutName());
                         }
 
                         iter.next();
@@ -946,11 +946,11 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            return ordered_list.OrderBy(n => n.Key).Select(pair => pair.Value).ToList();
+            return layouts_by_tab_order.OrderBy(n => n.Key).Select(pair => pair.Value).ToList();
         }
 
         public override List<DocLayoutReference> GetLayouts() {
-            var ordered_list = new Dictionary<int, DocLayoutReference>();
+            var layouts_by_tab_order = new Dictionary<int, DocLayoutReference>();
             lock (_lock_obj) {
                 // Always go to the layout dictionary for on the fly data
                 var layoutDictId = _db_file.getLayoutDictionaryId();
@@ -968,7 +968,7 @@ namespace ProxyDocManager.Managers
                     while (!iter.done()) {
                         if (iter.getObject() is OdDbLayout layout) {
                             // Same tab-order keying as GetLayoutNames; duplicate tab orders throw.
-                            ordered_list.Add(layout.getTabOrder(), new DocLayoutReference(null, layout.getLayoutName(), null));
+                            layouts_by_tab_order.Add(layout.getTabOrder(), new DocLayoutReference(null, layout.getLayoutName(), null));
                         }
 
                         iter.next();
@@ -976,7 +976,7 @@ namespace ProxyDocManager.Managers
                 }
             }
 
-            return ordered_list.OrderBy(r => r.Key).Select(pair => pair.Value).ToList();
+            return layouts_by_tab_order.OrderBy(r => r.Key).Select(pair => pair.Value).ToList();
         }
 
         /// <summary>
