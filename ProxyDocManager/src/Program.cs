@@ -165,7 +165,7 @@ namespace ProxyDocManager
 					{
 						// Take a snapshot under the lock and process outside it, so new messages
 						// can queue meanwhile.
-						to_process = new List<PipeOp>(_pipe_ops.ToList());
+						to_process = _pipe_ops.ToList();
 						_pipe_ops.Clear();
 						_pipe_ops_ready.Reset();
 					}
@@ -214,8 +214,8 @@ namespace ProxyDocManager
 				var command_name = sbr.ReadString();
 
 				// An unknown command sends no reply at all.
-				var box = _p.GetType().GetMethod(command_name);
-				if (box == null)
+				var method = _p.GetType().GetMethod(command_name);
+				if (method == null)
 					return;
 
 				using (var result_ms = new MemoryStream())
@@ -226,7 +226,7 @@ namespace ProxyDocManager
 					{
 						try
 						{
-							box.Invoke(_p, new object[] {sbr, sbw});
+							method.Invoke(_p, new object[] {sbr, sbw});
 							// Reply layout is success flag, payload length, then payload. On
 							// failure it is false, true, then the message.
 							bw.Write(true);
