@@ -140,10 +140,10 @@ namespace ProxyDocManager
 		
 		public void FindAttributes(SerializingBinaryReader reader, SerializingBinaryWriter writer)
 		{
-			var references = _doc_manager.FindAttributes();
+			var attributes = _doc_manager.FindAttributes();
 			// Lists are sent as a count followed by that many items.
-			writer.Write(references.Count);
-			references.ForEach(r => writer.Write(r));
+			writer.Write(attributes.Count);
+			attributes.ForEach(r => writer.Write(r));
 		}
 		
 		public void GetAvailableTypes(SerializingBinaryReader reader, SerializingBinaryWriter writer)
@@ -330,22 +330,22 @@ namespace ProxyDocManager
 		{
 			var filename = reader.ReadString();
 
-			var replacement_placeholders = new Dictionary<string, string>();
+			var layout_names = new Dictionary<string, string>();
 			var length = reader.ReadInt32();
 			for (var i = 0; i < length; i++)
 			{
 				// C# evaluates arguments left to right, so the key is read before the value. This
 				// dictionary is case-sensitive, and Add throws on a duplicate key, unlike the
 				// indexer used elsewhere.
-				replacement_placeholders.Add(reader.ReadString(), reader.ReadString());
+				layout_names.Add(reader.ReadString(), reader.ReadString());
 			}
-			// The plot device and settings come after the placeholder pairs, so their order on the
+			// The plot style directory and settings come after the layout pairs, so their order on the
 			// wire is fixed.
-			var plot_device = reader.ReadString();
+			var plot_style_directory = reader.ReadString();
 			var settings = reader.ReadCADPublishSettings();
 
 
-			_doc_manager.CADPublish(filename, replacement_placeholders, plot_device, settings);
+			_doc_manager.CADPublish(filename, layout_names, plot_style_directory, settings);
 		}
 
 		public void RemoveReferences(SerializingBinaryReader reader, SerializingBinaryWriter writer)
