@@ -740,7 +740,7 @@ namespace ProxyDocManager.Managers
 				return null;
 			}
 
-			return new EntityID((long)id, 0, gid);
+			return new EntityID(id, 0, gid);
 		}
 
 		#endregion
