@@ -331,9 +331,8 @@ namespace ProxyDocManager.Managers
 
                 return path;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                var msg = ex.Message;
                 if(File.Exists(path))
                 {
                     File.Delete(path, false);
