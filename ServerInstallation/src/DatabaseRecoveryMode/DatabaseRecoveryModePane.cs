@@ -24,7 +24,7 @@ namespace ServerInstallation.DatabaseRecoveryMode
         /// </summary>
         [InstallerCommon.InstallerField(Name = "DBRecoveryMode",
             Validator = "ValidateRecovery")]
-        public string DBInstance
+        public string DBRecoveryMode
         {
             get
             {
