@@ -303,5 +303,19 @@ namespace ProxyDocManager.Tests
                 Assert.Equal("Unable to open document! Is it still open? Please try close it first!", reply.ReadString());
             }
         }
+
+        [Fact]
+        public void Open_TextFile_LeavesItAsItWas()
+        {
+            using (var s = new Session("XLSX"))
+            {
+                var file = s.File("bad.xlsx");
+                File.WriteAllText(file, "this is not a workbook");
+                s.Open(file);
+                var error = Assert.Throws<TargetInvocationException>(() => s.Call("GetPlaceHolders"));
+                Assert.Equal("The specified archive is invalid.", error.InnerException.Message);
+                Assert.Equal("this is not a workbook", File.ReadAllText(file));
+            }
+        }
     }
 }

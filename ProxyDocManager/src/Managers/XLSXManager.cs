@@ -77,7 +77,7 @@ namespace ProxyDocManager.Managers
 
 				try
 				{
-					using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(file, !read_only))
+					using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(file, false))
 					{
 						_doc_type = spreadsheetDocument.DocumentType;		
 					}
